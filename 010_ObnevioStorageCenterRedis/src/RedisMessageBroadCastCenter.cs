@@ -1,0 +1,90 @@
+using Obnevio.StorageCenter.Core;
+using Newtonsoft.Json;
+using StackExchange.Redis;
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+
+namespace Obnevio.StorageCenter.Redis
+{
+	/// <summary>
+	/// Publishes and receives JSON-serialized broadcast messages on one channel; handlers are
+	/// looked up by message title.
+	/// </summary>
+	public class RedisMessageBroadCastCenter : IMessageBroadcastCenter
+	{
+		private readonly ISubscriber subscriber;
+		private readonly string channel;
+		private readonly IStorageContext context;
+		private readonly Guid guid;
+
+		public ConcurrentDictionary<string, Action<BaseBroadcastMessage>> MessageProcessors { get; private set; }
+
+		public RedisMessageBroadCastCenter(IConnectionMultiplexer IConnectionMultiplexer, string channel, IStorageContext context)
+		{
+			// Per-instance ID used only in log lines to tell clients apart when several share a
+			// channel.
+			guid = Guid.NewGuid();
+			MessageProcessors = new ConcurrentDictionary<string, Action<BaseBroadcastMessage>>();
+			subscriber = IConnectionMultiplexer.GetSubscriber();
+			context.Logger.Info($"Redis pub sub client initialized with ID {guid}.\r\n");
+			this.channel = channel;
+			this.context = context;
+			// The subscription is made in the constructor, so handlers added to MessageProcessors
+			// later still apply to messages arriving after they are added.
+			subscriber.Subscribe(channel, delegate (RedisChannel chn, RedisValue message)
+			{
+				BaseBroadcastMessage baseBroadcastMessage = JsonConvert.DeserializeObject<BaseBroadcastMessage>(message);
+				this.context.Logger.Info($"Redis pub sub client {guid} received message {baseBroadcastMessage.Guid} with title {baseBroadcastMessage.Title}.\r\n");
+				// A title with no registered handler, or a null handler, is logged as a warning
+				// and the message is dropped.
+				if (MessageProcessors != null && MessageProcessors.TryGetValue(baseBroadcastMessage.Title, out Action<BaseBroadcastMessage> value) && value != null)
+				{
+					this.context.Logger.Info($"Redis pub sub client {guid} found proper action item to process message {baseBroadcastMessage.Guid}.\r\n");
+					value(baseBroadcastMessage);
+				}
+				else
+				{
+					this.context.Logger.Warn($"Redis pub sub client {guid} could not find proper action item to process message {baseBroadcastMessage.Guid}.\r\n");
+				}
+			}, CommandFlags.None);
+		}
+
+		/// <summary>
+		/// Publish failures are logged rather than thrown; the result is true whether or not the
+		/// publish succeeded.
+		/// </summary>
+		public bool SendMessage(BaseBroadcastMessage message)
+		{
+			try
+			{
+				// The returned count is the number of subscribers the server reports as having
+				// received the message.
+				long value = subscriber.Publish(channel, JsonConvert.SerializeObject(message));
+				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {value} received message.\r\n");
+			}
+			catch (Exception exceptionDuringTry)
+			{
+				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Async form of SendMessage with the same logging and the same true result on failure.
+		/// </summary>
+		public async Task<bool> SendMessageAsync(BaseBroadcastMessage message)
+		{
+			try
+			{
+				long num = await subscriber.PublishAsync(channel, JsonConvert.SerializeObject(message));
+				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {num} received message.\r\n");
+			}
+			catch (Exception exceptionDuringTry)
+			{
+				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+			}
+			return true;
+		}
+	}
+}
