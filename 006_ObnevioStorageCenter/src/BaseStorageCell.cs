@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization.Formatters.Binary;
+using Obnevio.StorageCenter.Core;
 using Obnevio.StorageCenter.Util;
 using System.Threading.Tasks;
 

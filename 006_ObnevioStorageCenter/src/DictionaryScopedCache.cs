@@ -47,5 +47,11 @@ namespace Obnevio.StorageCenter
             value = default;
             return false;
         }
+
+        /// <inheritdoc/>
+        public void Set<T>(string key, T value)
+        {
+            underlyingDict[key] = value;
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Obnevio.StorageCenter.Core;
 using Obnevio.StorageCenter.Util;
 using System;
 using System.Collections.Concurrent;

@@ -99,7 +99,7 @@ namespace Obnevio.StorageCenter
           eventObj.Level = StructuredEventLevel.Debug;
           break;
         case LogLevel.Info:
-          eventObj.Level = StructuredEventLevel.Information;
+          eventObj.Level = StructuredEventLevel.Info;
           break;
         case LogLevel.Warn:
           eventObj.Level = StructuredEventLevel.Warning;
@@ -108,7 +108,7 @@ namespace Obnevio.StorageCenter
           eventObj.Level = StructuredEventLevel.Error;
           break;
         default:
-          eventObj.Level = StructuredEventLevel.Information;
+          eventObj.Level = StructuredEventLevel.Info;
           break;
       }
       eventObj.EmitEvent();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Obnevio.StorageCenter.Redis.StorageType;
 using Newtonsoft.Json;
 using StackExchange.Redis;
 
@@ -36,7 +35,7 @@ namespace Obnevio.StorageCenter.Redis
             return pollyContext;
         }
 
-        public override StorageTech StorageTech => StorageTech.REDIS;
+        public override StorageTech StorageTech => StorageTech.Redis;
 
         /// <summary>
         /// Returns whether HashSet created a new field. A successful overwrite of an existing field

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Obnevio.StorageCenter.Redis.StorageType;
 using Newtonsoft.Json;
 using Polly;
 using StackExchange.Redis;
