@@ -9,7 +9,7 @@ namespace SyroDor
     /// </summary>
     [global::System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.zalsaro.com")]
     [global::System.SerializableAttribute()]
-    [global::System.Xml.Serialization.XmlRootAttribute(IsNullable=false)]
+    [global::System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.zalsaro.com", IsNullable=false)]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.17929")]
     [global::System.ComponentModel.DesignerCategoryAttribute("code")]
     public class XMLUserMessage {
