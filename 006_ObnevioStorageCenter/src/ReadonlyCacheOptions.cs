@@ -13,7 +13,7 @@ namespace Obnevio.StorageCenter
         /// </summary>
         public bool ByPassScopedCache
         {
-            get => byPassScopedCache && !this.EnforceLatest; 
+            get => byPassScopedCache || this.EnforceLatest; 
             set => byPassScopedCache = value;
         }
 

@@ -17,6 +17,8 @@ namespace Obnevio.StorageCenter.Redis
 		private readonly string channel;
 		private readonly IStorageContext context;
 		private readonly Guid guid;
+		// Messages carry their concrete type, so the receiver rebuilds the sender's subclass.
+		private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
 
 		public ConcurrentDictionary<string, Action<BaseBroadcastMessage>> MessageProcessors { get; private set; }
 
@@ -34,7 +36,7 @@ namespace Obnevio.StorageCenter.Redis
 			// later still apply to messages arriving after they are added.
 			subscriber.Subscribe(channel, delegate (RedisChannel chn, RedisValue message)
 			{
-				BaseBroadcastMessage baseBroadcastMessage = JsonConvert.DeserializeObject<BaseBroadcastMessage>(message);
+				BaseBroadcastMessage baseBroadcastMessage = JsonConvert.DeserializeObject<BaseBroadcastMessage>(message, jsonSettings);
 				this.context.Logger.Info($"Redis pub sub client {guid} received message {baseBroadcastMessage.Guid} with title {baseBroadcastMessage.Title}.\r\n");
 				// A title with no registered handler, or a null handler, is logged as a warning
 				// and the message is dropped.
@@ -60,7 +62,7 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				// The returned count is the number of subscribers the server reports as having
 				// received the message.
-				long value = subscriber.Publish(channel, JsonConvert.SerializeObject(message));
+				long value = subscriber.Publish(channel, JsonConvert.SerializeObject(message, jsonSettings));
 				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {value} received message.\r\n");
 			}
 			catch (Exception exceptionDuringTry)
@@ -77,7 +79,7 @@ namespace Obnevio.StorageCenter.Redis
 		{
 			try
 			{
-				long num = await subscriber.PublishAsync(channel, JsonConvert.SerializeObject(message));
+				long num = await subscriber.PublishAsync(channel, JsonConvert.SerializeObject(message, jsonSettings));
 				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {num} received message.\r\n");
 			}
 			catch (Exception exceptionDuringTry)

@@ -69,6 +69,11 @@ namespace Obnevio.StorageCenter.Redis
                 {
                     // Logs only use the sanitized key. The raw key is still what Redis receives.
                     string safePK = StringUtil.SafeItemKey(primaryKey);
+                    // Fields of a hash are cached under primaryKey/secondaryKey, so each is evicted too.
+                    if (tempScopedCache != null && context.RetryBackoffPolicy.Execute(ctx => this.redisDB.KeyType(primaryKey), CreatePollyContext()) == RedisType.Hash)
+                    {
+                        foreach (var field in context.RetryBackoffPolicy.Execute(ctx => this.redisDB.HashKeys(primaryKey), CreatePollyContext())) tempScopedCache.Delete(primaryKey + "/" + field);
+                    }
                     var result = context.RetryBackoffPolicy.Execute(ctx => this.redisDB.KeyDelete(primaryKey), CreatePollyContext());
                     // The local copy is removed after the remote delete. This stops later reads in
                     // the same scope from returning a value that no longer exists remotely.
@@ -101,10 +106,9 @@ namespace Obnevio.StorageCenter.Redis
                     // Only the field secondaryKey is removed from the hash. The other fields and
                     // the hash's TTL stay as they are.
                     var result = context.RetryBackoffPolicy.Execute(ctx => this.redisDB.HashDelete(primaryKey, secondaryKey), CreatePollyContext());
-                    // The scoped cache stores hash fields under the secondary key alone, matching
-                    // how GetOrCreate sets it. That is why the secondary key is the one evicted
-                    // here.
-                    tempScopedCache?.Delete(secondaryKey);
+                    // The scoped cache stores hash fields under primaryKey/secondaryKey, matching
+                    // how GetOrCreate sets it.
+                    tempScopedCache?.Delete(primaryKey + "/" + secondaryKey);
                     this.context.Logger.Info($"Redis key {safePK}/{safeSK} deleted successfully. \n\r");
                     return result;
                 }
@@ -130,6 +134,10 @@ namespace Obnevio.StorageCenter.Redis
                     string safePK = StringUtil.SafeItemKey(primaryKey);
                     // The policy runs the lambda and returns its Task, which is awaited here. The
                     // deleted flag comes from that awaited result.
+                    if (tempScopedCache != null && await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyTypeAsync(primaryKey), CreatePollyContext()) == RedisType.Hash)
+                    {
+                        foreach (var field in await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashKeysAsync(primaryKey), CreatePollyContext())) tempScopedCache.Delete(primaryKey + "/" + field);
+                    }
                     var result = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyDeleteAsync(primaryKey), CreatePollyContext());
                     // The local copy is removed after the remote delete. This stops later reads in
                     // the same scope from returning a value that no longer exists remotely.
@@ -160,9 +168,8 @@ namespace Obnevio.StorageCenter.Redis
                     string safePK = StringUtil.SafeItemKey(primaryKey);
                     string safeSK = StringUtil.SafeItemKey(secondaryKey);
                     var result = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashDeleteAsync(primaryKey, secondaryKey), CreatePollyContext());
-                    // The scoped cache stores hash fields under the secondary key alone, so the
-                    // secondary key is the one evicted here.
-                    tempScopedCache?.Delete(secondaryKey);
+                    // The scoped cache stores hash fields under primaryKey/secondaryKey.
+                    tempScopedCache?.Delete(primaryKey + "/" + secondaryKey);
                     this.context.Logger.Info($"Redis key {safePK}/{safeSK} deleted successfully. \n\r");
                     return result;
                 }
@@ -288,7 +295,7 @@ namespace Obnevio.StorageCenter.Redis
                     string safeSK = StringUtil.SafeItemKey(secondaryKey);
 
                     //Check in memory cache
-                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(secondaryKey, out T temp))
+                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(primaryKey + "/" + secondaryKey, out T temp))
                     {
                         this.context.Logger.Info($"Redis key {safePK}/{safeSK} retrived from local cache successfully. \n\r");
                         return temp;
@@ -308,7 +315,7 @@ namespace Obnevio.StorageCenter.Redis
                             // logged and then replaced by a fresh value from getFunc.
                             if (deserialized != null)
                             {
-                                tempScopedCache?.Set(secondaryKey, deserialized);
+                                tempScopedCache?.Set(primaryKey + "/" + secondaryKey, deserialized);
                                 this.context.Logger.Info($"Redis key {safePK}/{safeSK} successfully deserialized into {typeof(T).FullName}. \n\r");
                                 return deserialized;
                             }
@@ -361,7 +368,7 @@ namespace Obnevio.StorageCenter.Redis
                         }
 
                         // The scoped cache is filled even when the remote write reported failure.
-                        tempScopedCache?.Set(secondaryKey, freshResult);
+                        tempScopedCache?.Set(primaryKey + "/" + secondaryKey, freshResult);
                         return freshResult;
                     }
                     else
@@ -399,7 +406,7 @@ namespace Obnevio.StorageCenter.Redis
                     string safeSK = StringUtil.SafeItemKey(secondaryKey);
 
                     //Check in memory cache
-                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(secondaryKey, out T temp))
+                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(primaryKey + "/" + secondaryKey, out T temp))
                     {
                         this.context.Logger.Info($"Redis key {safePK}/{safeSK} retrived from local cache successfully. \n\r");
                         return temp;
@@ -417,7 +424,7 @@ namespace Obnevio.StorageCenter.Redis
                             T deserialized = SerializingUtil.Deserialize<T>(storageGet);
                             if (deserialized != null)
                             {
-                                tempScopedCache?.Set(secondaryKey, deserialized);
+                                tempScopedCache?.Set(primaryKey + "/" + secondaryKey, deserialized);
                                 this.context.Logger.Info($"Redis key {safePK}/{safeSK} successfully deserialized into {typeof(T).FullName}. \n\r");
                                 return deserialized;
                             }
@@ -463,7 +470,7 @@ namespace Obnevio.StorageCenter.Redis
                             this.context.Logger.Warn($"Redis key {safePK}/{safeSK} failed to set value. \n\r");
                         }
                         // The scoped cache is filled even if the remote write reported failure.
-                        tempScopedCache?.Set(secondaryKey, freshResult);
+                        tempScopedCache?.Set(primaryKey + "/" + secondaryKey, freshResult);
                         return freshResult;
                     }
                     else
@@ -501,7 +508,7 @@ namespace Obnevio.StorageCenter.Redis
                     string safeSK = StringUtil.SafeItemKey(secondaryKey);
 
                     //Check in memory cache
-                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(secondaryKey, out T temp))
+                    if (!options.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(primaryKey + "/" + secondaryKey, out T temp))
                     {
                         this.context.Logger.Info($"Redis key {safePK}/{safeSK} retrived from local cache successfully. \n\r");
                         return temp;
@@ -517,7 +524,7 @@ namespace Obnevio.StorageCenter.Redis
                             T deserialized = SerializingUtil.Deserialize<T>(storageGet);
                             if (deserialized != null)
                             {
-                                tempScopedCache?.Set(secondaryKey, deserialized);
+                                tempScopedCache?.Set(primaryKey + "/" + secondaryKey, deserialized);
                                 this.context.Logger.Info($"Redis key {safePK}/{safeSK} successfully deserialized into {typeof(T).FullName}. \n\r");
                                 return deserialized;
                             }
@@ -559,7 +566,7 @@ namespace Obnevio.StorageCenter.Redis
                             this.context.Logger.Warn($"Redis key {safePK}/{safeSK} failed to set value. \n\r");
                         }
                         // The scoped cache is filled even if the remote write reported failure.
-                        tempScopedCache?.Set(secondaryKey, freshResult);
+                        tempScopedCache?.Set(primaryKey + "/" + secondaryKey, freshResult);
                         return freshResult;
                     }
                     else
@@ -999,7 +1006,7 @@ namespace Obnevio.StorageCenter.Redis
 
                     // A hit returns the same cell instance, including any local changes not yet
                     // persisted.
-                    if (!readOptions.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(secondaryKey, out IStorageCell<T> temp))
+                    if (!readOptions.ByPassScopedCache && tempScopedCache != null && tempScopedCache.TryGet(primaryKey + "/" + secondaryKey, out IStorageCell<T> temp))
                     {
                         this.context.Logger.Info($"Redis key {safePK}/{safeSK} retrived from local cache as IStorageCell<{typeof(T)}> successfully. \n\r");
                         return temp;
@@ -1008,9 +1015,9 @@ namespace Obnevio.StorageCenter.Redis
                     // The cell writes nothing when it is created. Data reaches Redis only through
                     // PersistItems.
                     var cell = new RedisStorageCell<T>(primaryKey, secondaryKey, redisDB, this.context);
-                    // The cell is cached under secondaryKey alone, which is the same key
+                    // The cell is cached under primaryKey/secondaryKey, which is the same key
                     // GetOrCreate uses for plain values.
-                    tempScopedCache?.Set(secondaryKey, cell);
+                    tempScopedCache?.Set(primaryKey + "/" + secondaryKey, cell);
                     return cell;
                 }
                 catch (Exception ex)
@@ -1308,14 +1315,18 @@ namespace Obnevio.StorageCenter.Redis
                     }
                 }
 
-                // One pass per distinct primary key. Each pass sets the TTL for the whole hash and
-                // then writes the fields.
+                // One pass per distinct primary key. Each pass writes the fields and then sets the
+                // TTL for the whole hash.
                 foreach (var kvp in cells2Persist)
                 {
                     String primaryKey = kvp.Key;
                     string safePK = StringUtil.SafeItemKey(primaryKey);
-                    // KeyExpire returns false when the key does not exist. A failed refresh is
-                    // only logged and does not stop the write.
+                    // All fields for this primary key go in one HashSet. A duplicate secondary key
+                    // in the batch is written in list order, so the last entry wins.
+                    this.context.RetryBackoffPolicy.Execute(ctx => this.redisDB.HashSet(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
+                    this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
+                    // KeyExpire returns false when the key does not exist. The fields are written first,
+                    // so a new hash gets its TTL; a failed refresh is only logged.
                     if (this.context.RetryBackoffPolicy.Execute(ctx => this.redisDB.KeyExpire(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                     {
                         this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
@@ -1324,10 +1335,6 @@ namespace Obnevio.StorageCenter.Redis
                     {
                         this.context.Logger.Warn($"Redis key {safePK} failed to refresh. \n\r");
                     }
-                    // All fields for this primary key go in one HashSet. A duplicate secondary key
-                    // in the batch is written in list order, so the last entry wins.
-                    this.context.RetryBackoffPolicy.Execute(ctx => this.redisDB.HashSet(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
-                    this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
                 }
                 return result;
             }
@@ -1380,7 +1387,10 @@ namespace Obnevio.StorageCenter.Redis
                 {
                     String primaryKey = kvp.Key;
                     string safePK = StringUtil.SafeItemKey(primaryKey);
-                    // A failed refresh is only logged and does not stop the write.
+                    // All fields for this primary key are written in one HashSet call.
+                    await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
+                    this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
+                    // Expired after the write, so a new hash gets its TTL; a failure is only logged.
                     if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                     {
                         this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
@@ -1389,9 +1399,6 @@ namespace Obnevio.StorageCenter.Redis
                     {
                         this.context.Logger.Warn($"Redis key {safePK} failed to refresh. \n\r");
                     }
-                    // All fields for this primary key are written in one HashSet call.
-                    await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
-                    this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
                 }
                 return count;
             }

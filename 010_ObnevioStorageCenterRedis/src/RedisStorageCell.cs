@@ -85,11 +85,10 @@ namespace Obnevio.StorageCenter.Redis
                 // always written.
                 var setSuccess = context.RetryBackoffPolicy.Execute(ctx => redisDB.HashSet(refreshPackage.PrimaryKey, refreshPackage.SecondaryKey, refreshPackage.Data, whenToSave), CreatePollyContext());
 
+                // Cell status is reset whether the field was created, overwritten or skipped.
+                ResetCellStatus(refreshPackage);
                 if (setSuccess)
                 {
-                    // Only a newly created field updates the remote checksum here; an overwrite
-                    // leaves the previous checksum in place.
-                    _remoteChecksum = new Checksum(refreshPackage.Data);
                     context.Logger.Info("Redis key " + safePK + "/" + safeSK + " set a new value. \n\r");
                 }
                 else
@@ -132,8 +131,7 @@ namespace Obnevio.StorageCenter.Redis
         }
 
         /// <summary>
-        /// Async form of Persist. After the write it calls ResetCellStatus rather than setting the
-        /// checksum directly.
+        /// Async form of Persist. After the write it calls ResetCellStatus, as Persist does.
         /// </summary>
         public async override Task<bool> PersistAsync(PersistentStorageOptions writeOptions)
         {
