@@ -436,16 +436,18 @@ namespace Obnevio.StructuredLogger
         /// <returns></returns>
         public static StructuredEvent ConvertToHttpResponse(this StructuredEvent structuredEvent, StructuredEventLevel eventLevel = StructuredEventLevel.Info)
         {
-            // Returns a new End event that shares the Http and Operation objects with the source,
-            // so changes to either event show on both. EventName, customer data and the other
-            // sections are not carried over.
+            // Returns a new End event with the source's EventName that shares the Http, Operation
+            // and Diagnostics objects with the source, so changes to either event show on both.
+            // Customer data and the other sections are not carried over.
             return new StructuredEvent()
             {
                 Level = eventLevel,
                 Action = StructuredEventActionType.End,
+                EventName = structuredEvent.EventName,
                 Timestamp = DateTime.UtcNow,
                 Http = structuredEvent.Http,
                 Operation = structuredEvent.Operation,
+                Diagnostics = structuredEvent.Diagnostics,
                 NonEventData = { Logger = structuredEvent.NonEventData.Logger },
             };
         }

@@ -82,8 +82,8 @@ namespace Obnevio.StructuredLogger.Http
 
         /// <summary>
         /// An HttpClientHandler that takes the parent <see cref="StructuredEvent"/> stored
-        /// in a parent <see cref="HttpClientWithStructuredLogger"/> and sets its
-        /// request headers.
+        /// in a parent <see cref="HttpClientWithStructuredLogger"/>, sets its
+        /// request headers and wraps the request, emitting its end event with the response.
         /// </summary>
         public class HttpClientHandlerWithStructuredLogger : HttpClientHandler
         {
@@ -93,16 +93,18 @@ namespace Obnevio.StructuredLogger.Http
             public HttpClientWithStructuredLogger Client { get; set; }
 
             /// <inheritdoc/>
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
             {
                 // Runs on every send; with AutoPop the parent is consumed here even if the request
-                // later fails.
+                // later fails. The wrapper sets the parent's headers (none without a parent) and
+                // emits its end event on disposal, also when the send throws.
                 StructuredEvent ev = Client.GetEvent();
-                if (ev != null)
+                using (StructuredLoggingCallWrapper wrapper = request.WrapHttpRequest(ev, Client.BaseAddress))
                 {
-                    request.SetRequestHeaders(ev);
+                    HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
+                    wrapper.EndEvent.SetResponseHeaders(response);
+                    return response;
                 }
-                return base.SendAsync(request, cancellationToken);
             }
         }
     }
