@@ -79,7 +79,7 @@ namespace IntegrationsUtil
             }
             // if we already had an entry info or created the folder then check of the entry is a proper path
             // if entry info exists check that the parent is a valid folder
-            if (entryInfo.EntryType != EntryType.Folder && entryInfo.EntryType != EntryType.Document)
+            if (entryInfo.EntryType != EntryType.Folder)
             {
                 throw new IntegrationsUtilException(string.Format("Unable to create folder path: {0} exists, but is not a folder", normalizedPath));
             }

@@ -87,18 +87,18 @@ namespace IntegrationsUtil
         /// Creates an instance of the LF session replacing Login Object in COM.
         /// </summary>
         /// <param name="server">Name of the repository server.</param>
-        /// <param name="portNumber">Port of the repository server.</param>
+        /// <param name="port">Port of the repository server.</param>
         /// <param name="useTLS">Whether to connect over TLS.</param>
         /// <param name="repository">Name of the repository.</param>
-        /// <param name="userName">User name to log in with.</param>
+        /// <param name="username">User name to log in with.</param>
         /// <param name="password">Password of the user.</param>
         /// <returns>The connected session.</returns>
-        public static ObnevioSession CreateInstance(string server, int portNumber, bool useTLS, string repository, string userName, string password)
+        public static ObnevioSession CreateInstance(string server, int port, bool useTLS, string repository, string username, string password)
         {
             ObnevioSession session  = null;
             try
             {
-                session = new ObnevioSession(server, portNumber, useTLS, repository, userName, password, null);
+                session = new ObnevioSession(server, port, useTLS, repository, username, password, null);
             }
             catch(Exception)
             {
@@ -114,13 +114,13 @@ namespace IntegrationsUtil
         /// The login goes ahead only if the ticket grants session creation on that repository.
         /// Connects on port 80 without TLS.
         /// </summary>
-        public static ObnevioSession CreateInstance(string repository, string accountId, string acsSharedSecret, string applicationKey)
+        public static ObnevioSession CreateInstance(string repository, string acsaccountId, string acssharedSecret, string acsAppKey)
         {
             ObnevioSession session = null;
             AssertThatIdParamterIsValid(repository, "lfRepositoryId");
             string serverName = repository + ".lfs.service.consul";
             string acsUrl = $"{"http"}://{"acs.service.consul"}/{"ACS"}";
-            CloudTicket cloudTicket = GetCloudTicket(repository, accountId, acsUrl, acsSharedSecret, applicationKey);
+            CloudTicket cloudTicket = GetCloudTicket(repository, acsaccountId, acsUrl, acssharedSecret, acsAppKey);
 
             if (cloudTicket == null)
                 throw new Exception($"Unable to retrieve cloud ticket for repository {repository}");
