@@ -29,5 +29,17 @@ namespace IntegrationsUtil
             public int status;
             #pragma warning restore IDE1006
         }
+
+        /// <summary>
+        /// Body of the raw send request: sender, recipients and the base64 MIME message.
+        /// </summary>
+        internal class RawEmail
+        {
+            #pragma warning disable IDE1006
+            public string fromAddress;
+            public List<string> toAddress;
+            public string rawContent;
+            #pragma warning restore IDE1006
+        }
     }
 }

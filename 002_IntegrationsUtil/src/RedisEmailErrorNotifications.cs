@@ -1,4 +1,3 @@
-using Obnevio.StorageCenter.Extensions.StructuredLogger;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
@@ -44,7 +43,7 @@ namespace IntegrationsUtil
         /// <param name="sendInterval">The send interval between email alerts in milliseconds.</param>
         public RedisEmailErrorNotifications(
             IRedisUtil redisUtil,
-            Obnevio.StorageCenter.Extensions.StructuredLogger.IFileLogger logger,
+            IFileLogger logger,
             DynamoDBConfigOptions dynamoDbConfig,
             IConfiguration configuration,
             string replyEmail, string replyDisplayEmail,

@@ -18,7 +18,7 @@ namespace IntegrationsUtil
         public RedisUtil(IStorageHub storageHub)
         {
             storageCenter = storageHub.CreateStorageCenter(new StorageContext(new SingleUseStructuredEventLoggerContext("WebImportServices")));
-            var persistentStorage = storageCenter.GetPersistentStorage(StorageTech.REDIS, false);
+            var persistentStorage = storageCenter.GetPersistentStorage(StorageTech.Redis, false);
             redisDict = persistentStorage.GetPersistedDictionary<List<MessageClass>>("redisDict", new PersistentStorageOptions());
         }
 
@@ -67,7 +67,7 @@ namespace IntegrationsUtil
             // The lock expires after ten seconds, so longer work must call Extend or another
             // server may take it.
             var distributedLock = new DistributedLock(
-                storageCenter.GetDistributedLockProvider(StorageTech.REDIS), 
+                storageCenter.GetDistributedLockProvider(StorageTech.Redis), 
                 repoName, 
                 repoName + "_ReadWriteError",
                 new DistributedLockOptions { LockLifeTime = TimeSpan.FromSeconds(10) },

@@ -10,7 +10,7 @@ namespace IntegrationsUtil
         private IFileLogger m_eventLogger;
         private IEmailLogger m_emailLogger;
 
-        public UnifiedLogger(IFileLogger eventLogger, IEmailLogger emailLogger)
+        public UnifiedLogger(IFileLogger eventLogger, IEmailLogger emailLogger = null)
         {
             m_eventLogger = eventLogger;
             m_emailLogger = emailLogger;

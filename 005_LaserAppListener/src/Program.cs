@@ -205,7 +205,7 @@ namespace LaserAppListener
                     // from a config that failed to load.
                     if (newConfigData == null)
                     {
-                        NLogLogger.Instance.LogMessageToFile("DeserializeFromConfigFile appConfigData is empty", MessageLevel.e_Warning);
+                        NLogLogger.Instance.LogMessageToFile("DeserializeFromConfigFile appConfigData is empty", MessageLevel.Warning);
                         globals.ClearSessionInstance();
                         return;
                     }
@@ -250,7 +250,7 @@ namespace LaserAppListener
                             // catch all exceptions
                             catch (Exception e)
                             {
-                                NLogLogger.Instance.LogExceptionToFile(e, MessageLevel.e_Fail);
+                                NLogLogger.Instance.LogExceptionToFile(e, MessageLevel.Error);
                             }
                         }
                     }

@@ -196,7 +196,7 @@ namespace LaserAppListener.Controllers
             }
             catch (Exception ex)
             {
-                m_global.Logger.LogMessageToFile("Unable to write post to disk: " + ex.Message, MessageLevel.Info);
+                m_global.Logger.LogMessageToFile("Unable to write post to disk: " + ex.Message, MessageLevel.Information);
             }
         }
         #endregion Private Methods

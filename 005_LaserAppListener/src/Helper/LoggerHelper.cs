@@ -13,7 +13,7 @@ namespace LaserAppListener.Helper
 
             log.EnableApplicationLogging = appConfigData.Features.EnableApplicationLogging.IsYesTrueOrOne();
             var nLevel = appConfigData.Features.NotificationLevel;
-            NotificationLevel level = NotificationLevel.FAILURE;
+            NotificationLevel level = NotificationLevel.Error;
             Enum.TryParse(nLevel, out level);
             log.FileNotificationsLevel = level;
         }
