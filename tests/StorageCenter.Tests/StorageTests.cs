@@ -333,7 +333,7 @@ namespace StorageCenter.Tests
         [Theory, InlineData(StorageTech.Memory), InlineData(StorageTech.Redis)]
         public void StorageCallsRaisePerformanceEvents(StorageTech tech)
         {
-            var context = new StorageContext(new EventHandlerLogger()) { SessionID = "s1" };
+            var context = new StorageContext(new EventHandlerLogger());
             var events = new List<PerformanceEvent>();
             context.OnPerformanceLoggerMessage += (sender, e) => events.Add(e);
             Assert.True(context.IsPerformanceMonitoringEnabled);
