@@ -164,6 +164,7 @@ namespace LaserAppListener
                             webBuilder.UseIISIntegration();
                             webBuilder.UseStartup<Startup>();
                             var port = Configuration["port"] ?? defaultPortNumber.ToString();
+                            webBuilder.UseUrls($"http://*:{port}");
                         });
         }
 

@@ -41,7 +41,7 @@ namespace LaserAppListener.Controllers
         private LaserAppLS GetConfigData()
         {
             LaserAppLS retVal;
-            if (Program.Mode == AppConfigState.Desktop || Program.Configuration["ConfigStorage"] == "Local")
+            if (Program.Mode == Program.ApplicationMode.OnPremises || Program.Configuration["ConfigStorage"] == "Local")
             {
                 if (liveConfig == null)
                 {

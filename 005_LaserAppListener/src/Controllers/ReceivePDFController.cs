@@ -192,7 +192,7 @@ namespace LaserAppListener.Controllers
             try
             {
                 string debugPath = Path.Combine(Program.GetContentRootPath(), "ReceivedPosts", Path.ChangeExtension(Guid.NewGuid().ToString(), "xml"));
-                File.WriteAllText(debugPath, dataToWrite);
+                System.IO.File.WriteAllText(debugPath, dataToWrite);
             }
             catch (Exception ex)
             {

@@ -45,7 +45,7 @@ namespace LaserAppListener.Helper
                 request.Host = new HostString(Program.Configuration["CLOUD_HOST"]);
             }
 
-            string url = urlHelper.RouteUrl("DefaultApi", new { controller = string.Empty, action = "ReceivePDF", method = "ReceivePDFPost" }, udpatedScheme);
+            string url = urlHelper.Action("ReceivePDFPost", "ReceivePDF", null, udpatedScheme);
 
             // Cloud mode needs the repo name as query parameter
             if (Program.Configuration["RUNNING_IN_CLOUD"] == "true" && !string.IsNullOrEmpty(repoName))
