@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using IntegrationsUtil;
 using Obnevio.RepositoryAccess;
 using Xunit;
@@ -21,20 +20,6 @@ namespace IntegrationsUtil.Tests
 
         public static ObnevioSession LogIn(string repository, string user = "admin") =>
             ObnevioSession.CreateInstance(server: Server, port: 80, useTLS: false, repository: repository, username: user, password: "secret");
-    }
-
-    /// <summary>Keeps what MetadataHelper and the others log.</summary>
-    internal class RecordingLogger : ILogger
-    {
-        public readonly List<string> Messages = new List<string>();
-        public NotificationLevel FileNotificationsLevel { get; set; }
-        public NotificationLevel EmailNotificationsLevel { get; set; }
-        public bool EnableApplicationLogging { get; set; }
-        public void ForceLogMessageToFile(string message, MessageLevel messageLevel = MessageLevel.Information) => Messages.Add(message);
-        public void LogExceptionToFile(Exception ex, MessageLevel messageLevel = MessageLevel.Error) => Messages.Add(ex.Message);
-        public void LogMessageToFile(string message, MessageLevel messageLevel = MessageLevel.Information) => Messages.Add(message);
-        public void LogExceptionToEmail(Exception ex, MessageLevel messageLevel = MessageLevel.Error) { }
-        public void LogMessageToEmail(string message, MessageLevel messageLevel = MessageLevel.Information) { }
     }
 
     public class RepositorySessionTests
