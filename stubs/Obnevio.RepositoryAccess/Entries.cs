@@ -101,7 +101,12 @@ namespace Obnevio.RepositoryAccess
             Data = e;
             Id = e.Id;
             EntryType = e.Type;
-            m_fields = new Dictionary<string, object>(e.Fields, StringComparer.OrdinalIgnoreCase);
+            LoadFields();
+        }
+
+        private void LoadFields()
+        {
+            m_fields = new Dictionary<string, object>(Data.Fields, StringComparer.OrdinalIgnoreCase);
             m_pendingFields = null;
         }
 
@@ -165,7 +170,9 @@ namespace Obnevio.RepositoryAccess
 
         internal virtual void SaveChanges() { }
 
-        public void Refresh(bool reloadAll) => Locked(r => { Load(Data); return true; });
+        /// <summary>Reloads the field values, dropping unsaved ones; with reloadAll, every other
+        /// unsaved change too.</summary>
+        public void Refresh(bool reloadAll) => Locked(r => { if (reloadAll) Load(Data); else LoadFields(); return true; });
 
         public void Dispose() { }
     }
