@@ -1,7 +1,8 @@
 // Stand-in for the Obnevio repository server (and its licence server): keeps repositories in
 // memory for this process, keyed by server name + repository name. No network: the server name
 // is only a key. Tests and examples set repositories, users and fields up through the static calls
-// below; the client classes (Session, EntryInfo, Field, ...) work against this store.
+// below (a started program through the OBNEVIO_REPOSITORIES setting); the client classes
+// (Session, EntryInfo, Field, ...) work against this store.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +21,17 @@ namespace Obnevio.RepositoryAccess
 
         private static readonly Dictionary<string, Repo> s_repos = new Dictionary<string, Repo>(StringComparer.OrdinalIgnoreCase);
         internal static readonly Dictionary<string, CloudTicket> Tickets = new Dictionary<string, CloudTicket>();
+
+        // A started program finds the repositories its server holds in the setting
+        // OBNEVIO_REPOSITORIES: "server|repository|user|password[|accountId]" entries separated by ';'.
+        static RepositoryServer()
+        {
+            foreach (string entry in (Environment.GetEnvironmentVariable("OBNEVIO_REPOSITORIES") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] p = entry.Trim().Split('|');
+                if (p.Length >= 4) AddRepository(p[0], p[1], p[2].Length > 0 ? p[2] : null, p[3], p.Length > 4 ? p[4] : null);
+            }
+        }
 
         /// <summary>Registers a repository (created with its root folder if new) and, when
         /// userName is given, a user of it. accountId names the cloud (ACS) account owning it.</summary>
