@@ -94,9 +94,10 @@ namespace IntegrationsUtil
             this.sk = sk;
             var timeOut = 50; //init time out = 50 milliseconds
             var currentAttempt = 0;
+            var locked = false;
             // Tries once, then up to maxAttempt more times, waiting 50, 100 and 200 ms between
             // tries; with maxAttempt 3 that is about 350 ms in all.
-            while(!distributedLockProvider.Lock(pk, sk, options) && (currentAttempt < maxAttempt))
+            while(!(locked = distributedLockProvider.Lock(pk, sk, options)) && (currentAttempt < maxAttempt))
             {
                 System.Threading.Thread.Sleep(timeOut);
                 timeOut *= 2;
@@ -105,7 +106,7 @@ namespace IntegrationsUtil
 
             // Reached only when every retry failed; since the constructor throws, the caller never
             // gets an object to dispose.
-            if (currentAttempt == maxAttempt)
+            if (!locked)
             {
                 acquired = false;
                 throw new System.Exception("Lock acquire failed");

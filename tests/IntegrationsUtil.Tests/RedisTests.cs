@@ -69,6 +69,14 @@ namespace IntegrationsUtil.Tests
                 Assert.True(again.Extend(new Obnevio.StorageCenter.DistributedLockOptions { LockLifeTime = TimeSpan.FromSeconds(5) }));
             }
             Assert.Throws<ArgumentNullException>(() => m_redis.RetrieveRedisLock(null));
+
+            // A lock freed while the retries run is taken, also on the last try (about 350 ms in).
+            var provider = RedisHub.Create().CreateStorageCenter().GetDistributedLockProvider(Obnevio.StorageCenter.StorageTech.Redis);
+            Assert.True(provider.Lock(repo, "held", new Obnevio.StorageCenter.DistributedLockOptions { LockLifeTime = TimeSpan.FromMilliseconds(250) }));
+            using (new DistributedLock(provider, repo, "held", new Obnevio.StorageCenter.DistributedLockOptions { LockLifeTime = TimeSpan.FromSeconds(5) }))
+            {
+                Assert.False(provider.Lock(repo, "held", new Obnevio.StorageCenter.DistributedLockOptions { LockLifeTime = TimeSpan.FromSeconds(5) }));
+            }
         }
 
         [Fact]
