@@ -70,7 +70,7 @@ namespace App.Metrics.Formatters.Prometheus
     /// <summary>Prometheus text exposition format 0.0.4.</summary>
     public class MetricsPrometheusTextOutputFormatter : IMetricsOutputFormatter
     {
-        public MetricsMediaTypeValue MediaType => new MetricsMediaTypeValue("text", "vnd.appmetrics.metrics.prometheus", "v1", "plain");
+        public MetricsMediaTypeValue MediaType => new MetricsMediaTypeValue("text", "vnd.appmetrics.metrics.prometheus", "v1", "plain; version=0.0.4");
 
         public MetricFields MetricFields { get; set; }
 
@@ -100,7 +100,7 @@ namespace App.Metrics.Formatters.Prometheus
     /// </summary>
     public class MetricsPrometheusProtobufOutputFormatter : IMetricsOutputFormatter
     {
-        public MetricsMediaTypeValue MediaType => new MetricsMediaTypeValue("application", "vnd.google.protobuf", "v1", "proto;proto=io.prometheus.client.MetricFamily;encoding=delimited");
+        public MetricsMediaTypeValue MediaType => new MetricsMediaTypeValue("application", "vnd.appmetrics.metrics.prometheus", "v1", "vnd.google.protobuf; proto=io.prometheus.client.MetricFamily; encoding=delimited");
 
         public MetricFields MetricFields { get; set; }
 

@@ -20,6 +20,7 @@ namespace LaserAppListener.Tests
     {
         public readonly ListenerFactory Factory;
         public readonly HttpClient Client;
+        public readonly string StartLog;
 
         public OnPremisesService()
         {
@@ -27,9 +28,10 @@ namespace LaserAppListener.Tests
             Assert.True(Directory.Exists(Service.Root));
             Factory = new ListenerFactory();
             Client = Factory.CreateClient();
+            StartLog = Service.Log;
         }
 
-        public void Dispose() => Factory.Dispose();
+        public void Dispose() => Service.Stop(Factory);
     }
 
     [CollectionDefinition("On premises")]
@@ -65,7 +67,7 @@ namespace LaserAppListener.Tests
             Assert.Equal("LaserAppConfig", Program.Configuration["CONFIG_TABLE_NAME"]); // appsettings.json
             Assert.Equal(500000, Program.MaxRequestBodySize);                          // environment
             Assert.Equal(NotificationLevel.Information, NLogLogger.Instance.FileNotificationsLevel); // Config.xml
-            Assert.Contains("[9179] Not licensed for Laser App integration.", Service.Log);             // login from Config.xml
+            Assert.Contains("[9179] Not licensed for Laser App integration.", service.StartLog);        // login from Config.xml
             Assert.Equal(HttpStatusCode.NotFound, Client.GetAsync("/laserappreceiver/metrics-text").Result.StatusCode);
         }
 

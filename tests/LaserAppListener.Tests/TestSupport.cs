@@ -67,6 +67,14 @@ namespace LaserAppListener.Tests
 
         public static void ClearLog() { lock (Console.Out) s_log.Clear(); }
 
+        /// <summary>Stops the service; the next Program.Main reads Config.xml anew, as a new process would.</summary>
+        public static void Stop(ListenerFactory factory)
+        {
+            factory.Dispose();
+            Globals.LiveConfigInstance.Dispose();
+            Globals.LiveConfigInstance = null;
+        }
+
         public static string Sample => File.ReadAllText(Path.Combine(Project, "samples", "LaserAppPost.xml"));
 
         public static string PdfBase64 => Post.Between(Sample, "<FormData>", "</FormData>");
@@ -167,6 +175,7 @@ namespace LaserAppListener.Tests
                     AttributeDefinitions = new List<AttributeDefinition> { new AttributeDefinition("RepositoryId", ScalarAttributeType.S) },
                     BillingMode = BillingMode.PAY_PER_REQUEST
                 }).GetAwaiter().GetResult();
+                Service.Eventually(() => client.DescribeTableAsync(name).GetAwaiter().GetResult().Table.TableStatus == TableStatus.ACTIVE);
                 client.PutItemAsync(name, new Dictionary<string, AttributeValue>
                 {
                     { "RepositoryId", new AttributeValue { S = tag } },
