@@ -73,7 +73,7 @@ namespace LaserAppListener.Tests
 
         private static Process Start(string workingDirectory, int port)
         {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(Service.Project, "bin", "Debug", "net10.0", "LaserAppListener.dll"))
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "LaserAppListener.dll"))
             { WorkingDirectory = workingDirectory, RedirectStandardError = true, RedirectStandardOutput = true };
             start.Environment["port"] = port.ToString();
             start.Environment["OBNEVIO_REPOSITORIES"] = "localhost|LaserApp|laserapp|laserapp";
