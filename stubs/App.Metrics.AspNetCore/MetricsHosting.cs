@@ -81,11 +81,17 @@ namespace App.Metrics.AspNetCore
                 {
                     app.Use(async (context, nextMiddleware) =>
                     {
-                        try { await nextMiddleware(); }
+                        // A request whose exception passes through is answered 500 by the server.
+                        string status = "500";
+                        try
+                        {
+                            await nextMiddleware();
+                            status = context.Response.StatusCode.ToString();
+                        }
                         finally
                         {
                             var metrics = context.RequestServices.GetRequiredService<IMetrics>();
-                            metrics.Measure.Counter.Increment(RequestCounter, new MetricTags("status", context.Response.StatusCode.ToString()));
+                            metrics.Measure.Counter.Increment(RequestCounter, new MetricTags("status", status));
                         }
                     });
                     next(app);

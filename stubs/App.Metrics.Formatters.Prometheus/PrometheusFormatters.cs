@@ -46,22 +46,23 @@ namespace App.Metrics.Formatters.Prometheus
             return labels;
         }
 
-        /// <summary>Name, type (counter or gauge) and samples of each family, in snapshot order.</summary>
-        public static IEnumerable<(string name, bool counter, List<Sample> samples)> Of(MetricsDataValueSource data)
+        /// <summary>Name, help (the App.Metrics name), type (counter or gauge) and samples of each family, in snapshot order.</summary>
+        public static List<(string name, string help, bool counter, List<Sample> samples)> Of(MetricsDataValueSource data)
         {
-            var families = new List<(string name, bool counter, List<Sample> samples)>();
-            void Add(string name, bool counter, MetricTags tags, double value)
+            var families = new List<(string name, string help, bool counter, List<Sample> samples)>();
+            void Add(string context, string metric, bool counter, MetricTags tags, double value)
             {
+                string name = Name(context, metric);
                 var family = families.FirstOrDefault(f => f.name == name);
-                if (family.name == null) families.Add(family = (name, counter, new List<Sample>()));
+                if (family.name == null) families.Add(family = (name, context + "." + metric, counter, new List<Sample>()));
                 family.samples.Add(new Sample { Labels = Labels(tags), Value = value });
             }
             foreach (var context in data.Contexts)
             {
                 foreach (var counter in context.Counters)
-                    Add(Name(context.Context, counter.Name), true, counter.Tags, counter.Value.Count);
+                    Add(context.Context, counter.IsMultidimensional ? counter.MultidimensionalName : counter.Name, true, counter.Tags, counter.Value.Count);
                 foreach (var gauge in context.Gauges)
-                    Add(Name(context.Context, gauge.Name), false, gauge.Tags, gauge.Value);
+                    Add(context.Context, gauge.IsMultidimensional ? gauge.MultidimensionalName : gauge.Name, false, gauge.Tags, gauge.Value);
             }
             return families;
         }
@@ -77,9 +78,9 @@ namespace App.Metrics.Formatters.Prometheus
         public async Task WriteAsync(Stream output, MetricsDataValueSource metricsData, CancellationToken cancellationToken = default)
         {
             var text = new StringBuilder();
-            foreach (var (name, counter, samples) in PrometheusFamilies.Of(metricsData))
+            foreach (var (name, help, counter, samples) in PrometheusFamilies.Of(metricsData))
             {
-                text.Append("# HELP ").Append(name).Append('\n');
+                text.Append("# HELP ").Append(name).Append(' ').Append(help).Append('\n');
                 text.Append("# TYPE ").Append(name).Append(counter ? " counter\n" : " gauge\n");
                 foreach (var sample in samples)
                 {
@@ -107,9 +108,9 @@ namespace App.Metrics.Formatters.Prometheus
         public Task WriteAsync(Stream output, MetricsDataValueSource metricsData, CancellationToken cancellationToken = default)
         {
             var buffer = new MemoryStream();
-            foreach (var (name, counter, samples) in PrometheusFamilies.Of(metricsData))
+            foreach (var (name, help, counter, samples) in PrometheusFamilies.Of(metricsData))
             {
-                var family = new MetricFamily { Name = name, Help = name, Type = counter ? 0 : 1 };
+                var family = new MetricFamily { Name = name, Help = help, Type = counter ? 0 : 1 };
                 foreach (var sample in samples)
                 {
                     var metric = new Metric { Label = sample.Labels.Select(l => new LabelPair { Name = l.Key, Value = l.Value }).ToList() };
