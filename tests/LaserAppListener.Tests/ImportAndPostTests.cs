@@ -187,6 +187,7 @@ namespace LaserAppListener.Tests
         public void IndexViewPostsTheRepositoryTheTokenAndOneInputPerField()
         {
             using (var scope = service.Factory.Services.CreateScope())
+            using (var trustedApp = new LiveConfig<LaserAppLS>(Program.GetConfigPath(), "LaserAppTrustedApplicationConfig.xml", NLogLogger.Instance))
             {
                 var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
                 var route = new RouteData();
@@ -194,7 +195,7 @@ namespace LaserAppListener.Tests
                 var actionContext = new ActionContext(http, route, new ActionDescriptor());
                 var view = scope.ServiceProvider.GetRequiredService<IRazorViewEngine>().FindView(actionContext, "Index", false).View;
                 var viewData = new ViewDataDictionary(new EmptyModelMetadataProvider(), new ModelStateDictionary());
-                viewData["ConfigData"] = new LiveConfig<LaserAppLS>(Program.GetConfigPath(), "LaserAppTrustedApplicationConfig.xml", NLogLogger.Instance).ConfigData;
+                viewData["ConfigData"] = trustedApp.ConfigData;
                 viewData["RepositoryId"] = "repo1";
                 viewData["LastName"] = "Lee";
                 viewData.ModelState.AddModelError("FirstName", "First name is required.");

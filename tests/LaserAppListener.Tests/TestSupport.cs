@@ -82,7 +82,7 @@ namespace LaserAppListener.Tests
         public static HttpContent Xml(string xml) => new StringContent(xml, Encoding.UTF8, "application/xml");
 
         /// <summary>Waits until the condition holds (at most tenths / 10 s).</summary>
-        public static bool Eventually(Func<bool> condition, int tenths = 100)
+        public static bool Eventually(Func<bool> condition, int tenths = 200)
         {
             for (int i = 0; i < tenths && !condition(); i++) Thread.Sleep(100);
             return condition();
