@@ -114,10 +114,12 @@ namespace LaserAppListener.Tests
             Directory.CreateDirectory(Path.Combine(dir, "app", "Config"));
             using (var process = Start(dir, 0))
             {
-                string errors = process.StandardError.ReadToEndAsync().Result;
-                Assert.True(process.WaitForExit(60000));
+                var errors = process.StandardError.ReadToEndAsync();
+                bool exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited);
                 Assert.Equal(1, process.ExitCode);
-                Assert.Contains("Error reading configuration.", errors);
+                Assert.Contains("Error reading configuration.", errors.Result);
             }
         }
 
