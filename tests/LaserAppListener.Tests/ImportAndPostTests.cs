@@ -168,6 +168,24 @@ namespace LaserAppListener.Tests
         }
 
         [Fact]
+        public void EncryptedPasswordIsDecryptedAndOneThatFailsGivesAnEmptyPassword()
+        {
+            Environment.SetEnvironmentVariable("PASSWORD_ENCRYPTION_KEY", "test-key");
+            byte[] encrypted;
+            using (var aes = System.Security.Cryptography.Aes.Create())
+            {
+                aes.Key = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("test-key"));
+                encrypted = aes.IV.Concat(aes.EncryptCbc(Encoding.UTF8.GetBytes("s3cret"), aes.IV)).ToArray();
+            }
+            var login = new LoginInfoClass { ObnevioPassword = Convert.ToBase64String(encrypted), ObnevioPasswordEncrypted = true };
+            Assert.Equal("s3cret", login.GetUnencryptedObnevioPassword());
+            login.ObnevioPassword = "s3cret";
+            Assert.Equal("", login.GetUnencryptedObnevioPassword());
+            login.ObnevioPasswordEncrypted = false;
+            Assert.Equal("s3cret", login.GetUnencryptedObnevioPassword());
+        }
+
+        [Fact]
         public void TrustedAppFileCarriesAddressFormsAndUserDataThatComeBackAsUser1()
         {
             var controller = new LaserAppUserConfigController();
