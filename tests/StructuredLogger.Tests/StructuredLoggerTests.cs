@@ -76,7 +76,7 @@ public class StructuredLoggerTests : IDisposable
 
         StructuredEvent first = this.BeginEvent("a")
             .WithCorrelationIdHeader(Enumerable.Range(1, 7).Select(i => $"c{i};type;src").ToArray())
-            .WithForwardForHeader("10.0.0.1")
+            .WithForwardForHeader("127.0.0.1")
             .BeforeEmit((l, e) => { e.Message = "polished"; return true; })
             .EmitEvent();
         for (int i = 0; i < 7; i++) first.AddResource("r" + i, "doc");
