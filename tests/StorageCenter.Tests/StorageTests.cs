@@ -108,13 +108,14 @@ namespace StorageCenter.Tests
             center.AddCellToPersistList(a);
             center.AddCellToPersistList(b);
             center.AddCellToPersistList(b);
-            center.PersistAllAddedCells(Opts);
+            await center.PersistAllAddedCellsAsync(Opts);
             Assert.Equal("1", Fresh(hub, tech).Get<string>(pk, "a"));
             Assert.Equal("2", Fresh(hub, tech).Get<string>(pk, "b"));
+            if (tech == StorageTech.Redis) Assert.NotNull(Db.KeyTimeToLive(pk));
 
             a.Value = "3";
             center.AddCellToPersistList(a);
-            await center.PersistAllAddedCellsAsync(Opts);
+            center.PersistAllAddedCells(Opts);
             Assert.Equal("3", Fresh(hub, tech).Get<string>(pk, "a"));
 
             b.Value = "4";

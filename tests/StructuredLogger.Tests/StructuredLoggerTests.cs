@@ -155,7 +155,7 @@ public class StructuredLoggerTests : IDisposable
     {
         StructuredEvent parent = Parent();
         var request = new HttpRequestMessage(HttpMethod.Post, "docs/1?v=2") { Content = new StringContent("hello") };
-        using (StructuredLoggingCallWrapper wrapper = request.WrapHttpRequest(parent, new Uri("https://api.local:8443/")))
+        using (StructuredLoggingCallWrapper wrapper = request.WrapHttpRequest(parent, new Uri("https://localhost:8443/")))
         {
             wrapper.EndEvent.SetResponseHeaders(new HttpResponseMessage(HttpStatusCode.Created) { Content = new ByteArrayContent(new byte[7]) });
             wrapper.EmitEndEvent();
@@ -163,7 +163,7 @@ public class StructuredLoggerTests : IDisposable
 
         StructuredEvent end = Assert.Single(logger.Events);
         Assert.Equal(("http", StructuredEventActionType.End, StructuredEventLevel.Info), (end.EventName, end.Action, end.Level));
-        Assert.Equal(("POST", "docs/1?v=2", "api.local:8443", "https", 201), (end.Http.Verb, end.Http.Path, end.Http.Host, end.Http.Scheme, end.Http.ResponseCode));
+        Assert.Equal(("POST", "docs/1?v=2", "localhost:8443", "https", 201), (end.Http.Verb, end.Http.Path, end.Http.Host, end.Http.Scheme, end.Http.ResponseCode));
         Assert.Equal((5L, 7L), (end.Diagnostics.RequestSize, end.Diagnostics.ResponseSize));
         Assert.True(end.Diagnostics.DurationMs >= 0);
         Assert.Equal(("evt7", "root1"), (end.Operation.ParentId, end.Operation.RootId));

@@ -9,18 +9,8 @@ namespace Obnevio.StorageCenter.Core
     /// </summary>
     public class ConcurrentSet<T> : ISet<T>
     {
-        private readonly HashSet<T> set;
+        private readonly HashSet<T> set = new HashSet<T>();
         private readonly object sync = new object();
-
-        public ConcurrentSet()
-        {
-            set = new HashSet<T>();
-        }
-
-        public ConcurrentSet(IEnumerable<T> items)
-        {
-            set = new HashSet<T>(items);
-        }
 
         public int Count { get { lock (sync) return set.Count; } }
 
