@@ -10,7 +10,7 @@ namespace IntegrationsUtil
         /// <summary>
         /// Separator used when several values must be written as one.
         /// </summary>
-        public const string MultiPartSeparator = ", ";
+        private const string MultiPartSeparator = ", ";
 
         /// <summary>
         /// True for "yes", "true" and "1", ignoring case and surrounding blanks; false otherwise,

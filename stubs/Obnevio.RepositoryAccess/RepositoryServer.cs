@@ -16,9 +16,6 @@ namespace Obnevio.RepositoryAccess
             CheckedOut = 9011, PersistentlyLocked = 9012, FieldNotFound = 9016, BadValue = 9017,
             OutOfRange = 9020, RequiredMissing = 9066, MultiStatus = 9900;
 
-        // The features this stand-in licence holds. It never holds "LaserApp".
-        internal static readonly string[] LicensedFeatures = { "Repository", "Import" };
-
         private static readonly Dictionary<string, Repo> s_repos = new Dictionary<string, Repo>(StringComparer.OrdinalIgnoreCase);
         internal static readonly Dictionary<string, CloudTicket> Tickets = new Dictionary<string, CloudTicket>();
 

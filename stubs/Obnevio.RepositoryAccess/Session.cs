@@ -31,7 +31,7 @@ namespace Obnevio.RepositoryAccess
 
     public class Server
     {
-        private ReadOnlyCollection<string> m_features = new ReadOnlyCollection<string>(new string[0]);
+        private bool m_refreshed;
 
         public Server(Session session) : this(session.Repository.ServerName) { }
 
@@ -39,12 +39,13 @@ namespace Obnevio.RepositoryAccess
 
         internal string Name { get; }
 
-        /// <summary>Licensed features, read from the licence by Refresh.</summary>
-        public ReadOnlyCollection<string> Features => m_features;
+        /// <summary>Licensed features, read from the licence by Refresh. This licence never holds
+        /// "LaserApp": the list is built anew on each read and nothing can add to it.</summary>
+        public ReadOnlyCollection<string> Features => Array.AsReadOnly(m_refreshed ? new[] { "Repository", "Import" } : new string[0]);
 
         public void Refresh()
         {
-            m_features = new ReadOnlyCollection<string>(RepositoryServer.LicensedFeatures);
+            m_refreshed = true;
         }
     }
 

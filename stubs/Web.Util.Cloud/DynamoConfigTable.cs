@@ -13,8 +13,8 @@ namespace Web.Util.Cloud
 {
     public abstract class DynamoConfigTable
     {
-        public const string KeyAttribute = "RepositoryId";
-        public const string ConfigAttribute = "ConfigXml";
+        private const string KeyAttribute = "RepositoryId";
+        private const string ConfigAttribute = "ConfigXml";
 
         protected DynamoConfigTable(string tableName)
         {

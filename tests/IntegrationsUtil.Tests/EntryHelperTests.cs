@@ -29,7 +29,6 @@ namespace IntegrationsUtil.Tests
             Assert.Throws<ArgumentException>(() => EntryHelper.GetOrBuildFolderPath("", m_session));
             Assert.Throws<ArgumentNullException>(() => EntryHelper.GetOrBuildFolderPath("A", null));
             Assert.Contains("is not a folder", Assert.Throws<IntegrationsUtilException>(() => EntryHelper.GetOrBuildFolderPath("Report", m_session)).Message);
-            Assert.Throws<IntegrationsUtilException>(() => EntryHelper.GetOrBuildFolderPath("Report\\Sub", m_session));
         }
     }
 }

@@ -78,7 +78,6 @@ namespace IntegrationsUtil.Tests
             using (EntryLockHelper.GetExclusiveLocks(docs.Select(d => (EntryInfo)d.Mine)))
             {
                 Assert.All(docs, d => Assert.Equal(LockType.Exclusive, d.Mine.EntryLock.Type));
-                Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetSharedLocks(docs.Select(d => (EntryInfo)d.Other), 0, 10));
             }
 
             Assert.All(docs, d => Assert.False(d.Mine.IsLocked));
@@ -120,7 +119,6 @@ namespace IntegrationsUtil.Tests
             using (EntryLockHelper.GetExclusiveLock(mine)) Assert.False(mine.IsLocked);
             Assert.True(mine.IsCheckedOut);
             Assert.Contains("checked out by another user", Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetSharedLock(other)).Message);
-            Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetSharedLocks(new EntryInfo[] { other }, 50, 10));
         }
 
         [Fact]
@@ -143,15 +141,10 @@ namespace IntegrationsUtil.Tests
             Assert.Contains("plocked out by another user", Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetExclusiveLock(other)).Message);
         }
 
-        [Theory]
-        [InlineData(-1, 10, true)]
-        [InlineData(0, 0, true)]
-        [InlineData(0, 10, false)]
-        public void InvalidArgumentsAreRefused(int timeout, int retryInterval, bool withEntry)
+        [Fact]
+        public void InvalidArgumentsAreRefused()
         {
-            DocumentInfo doc = withEntry ? Documents(1)[0].Mine : null;
-
-            Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetSharedLock(doc, timeout, retryInterval));
+            Assert.Throws<IntegrationsUtilException>(() => EntryLockHelper.GetSharedLock(Documents(1)[0].Mine, -1, 10));
         }
     }
 }

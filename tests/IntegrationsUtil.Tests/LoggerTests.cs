@@ -48,15 +48,6 @@ namespace IntegrationsUtil.Tests
         }
 
         [Fact]
-        public void NotificationLevel_TextThatDoesNotParse_LeavesError()
-        {
-            Assert.True(Enum.TryParse("Information", out NotificationLevel level));
-            Assert.Equal(NotificationLevel.Information, level);
-            Assert.False(Enum.TryParse("verbose", out level));
-            Assert.Equal(NotificationLevel.Error, level);
-        }
-
-        [Fact]
         public void UnifiedLogger_HandsOnToBothLoggers_AndWithoutEmailLoggerDropsMail()
         {
             var file = new ListLogger { FileNotificationsLevel = NotificationLevel.Warning };

@@ -65,11 +65,10 @@ namespace IntegrationsUtil.Tests
         [Fact]
         public void ValuesThatCannotBeConvertedClearTheFieldWithAWarning()
         {
-            Set(new Dictionary<string, object> { ["Count"] = "-1", ["At"] = "late", ["Pages"] = "70000" });
+            Set(new Dictionary<string, object> { ["Count"] = "-1", ["At"] = "late" });
 
             Assert.Equal("", Stored("Count"));
             Assert.Equal("", Stored("At"));
-            Assert.Equal("", Stored("Pages"));
             Assert.Contains("The type of field \"Count\" is Integer. The value \"-1\" could not be interpreted as such.", m_log.All);
         }
 

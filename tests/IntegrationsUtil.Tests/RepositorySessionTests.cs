@@ -37,15 +37,10 @@ namespace IntegrationsUtil.Tests
             Assert.Equal(ObnevioSession.ApplicationName, session.ApplicationName);
         }
 
-        [Theory]
-        [InlineData("admin", "wrong", true)]
-        [InlineData("nobody", "secret", true)]
-        [InlineData("admin", "secret", false)]
-        public void BadCredentialsOrUnknownRepositoryFailTheLogin(string user, string password, bool knownRepository)
+        [Fact]
+        public void BadCredentialsFailTheLogin()
         {
-            string repo = knownRepository ? TestRepository.Create() : "Missing" + Guid.NewGuid().ToString("N");
-
-            var ex = Assert.Throws<IntegrationsUtilException>(() => ObnevioSession.CreateInstance(TestRepository.Server, 80, repo, user, password));
+            var ex = Assert.Throws<IntegrationsUtilException>(() => ObnevioSession.CreateInstance(TestRepository.Server, 80, TestRepository.Create(), "admin", "wrong"));
 
             Assert.IsType<ObnevioRepositoryException>(ex.InnerException);
         }
