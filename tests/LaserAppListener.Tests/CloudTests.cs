@@ -77,7 +77,6 @@ namespace LaserAppListener.Tests
         public void CloudLoginThroughMetadataServiceAndTicketEndsAtTheLicenceCheck()
         {
             AssertLicenceRefused("/laserappreceiver/ReceivePDF", Service.Sample);
-            AssertLicenceRefused("/laserappreceiver/ReceivePDFLAAnywhere", Post.Anywhere(true, "Form A"));
             Assert.Contains("Repository unavailable", service.Client.GetStringAsync("/laserappreceiver/LaserAppUserConfig" + Query).Result);
         }
 

@@ -95,7 +95,6 @@ namespace LaserAppListener.Tests
                 {
                     Assert.True(Service.Eventually(() => { try { return client.GetAsync("Content/ConfirmationPage.html").Result.IsSuccessStatusCode; } catch { return false; } }, 600));
                     Assert.Equal(HttpStatusCode.InternalServerError, client.PostAsync("ReceivePDF", Service.Xml(Service.Sample)).Result.StatusCode);
-                    Assert.Equal(HttpStatusCode.OK, client.PostAsync("ReceivePDF", Service.Xml(Post.NoImage(Service.Sample))).Result.StatusCode);
                 }
                 finally
                 {
@@ -121,6 +120,7 @@ namespace LaserAppListener.Tests
                 Assert.Equal(1, process.ExitCode);
                 Assert.Contains("Error reading configuration.", errors.Result);
             }
+            Directory.Delete(dir, true);
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace LaserAppListener.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            Directory.CreateDirectory(Path.Combine(App, "ReceivedPosts"));
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
             File.Copy(Path.Combine(Project, "appsettings.json"), Path.Combine(Root, "appsettings.json"));
             Console.SetOut(TextWriter.Synchronized(new StringWriter(s_log)));
             RepositoryServer.AddRepository(Server, Repository, "laserapp", "laserapp");

@@ -7,14 +7,14 @@ using Microsoft.AspNetCore.Mvc.Filters;
 namespace LaserAppListener.Filters
 {
     /// <summary>
-    /// Lets one request per client address through to the action it marks within Seconds; another
+    /// Lets one request per client address through to the action it marks within a second; another
     /// request inside that time is answered 429 Too Many Requests.
     /// </summary>
     public class ThrottleAttribute : ActionFilterAttribute
     {
         private static readonly ConcurrentDictionary<string, DateTime> lastRequests = new ConcurrentDictionary<string, DateTime>();
 
-        public int Seconds { get; set; } = 1;
+        private const int Seconds = 1;
 
         public override void OnActionExecuting(ActionExecutingContext context)
         {
