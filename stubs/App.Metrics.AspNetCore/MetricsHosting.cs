@@ -135,7 +135,6 @@ namespace Microsoft.AspNetCore.Builder
             app.Map(path, branch => branch.Run(async context =>
             {
                 var metrics = context.RequestServices.GetRequiredService<IMetricsRoot>();
-                formatter ??= metrics.DefaultOutputMetricsFormatter;
                 context.Response.ContentType = formatter.MediaType.ContentType;
                 await formatter.WriteAsync(context.Response.Body, metrics.Snapshot.Get(), context.RequestAborted);
             }));
