@@ -218,18 +218,13 @@ namespace IntegrationsUtil
         /// </summary>
         public bool NotifyImmediate(string repositoryId, IConfiguration configuration)
         {
-            if (Enabled == false)
+            if (Enabled == false || repositoryId == null)
             {
                 return false;
             }
 
             using (RedisUtil.RetrieveRedisLock(repositoryId))
             {
-                if (repositoryId == null)
-                {
-                    return false;
-                }
-
                 // The cast requires a List<string>; any other IEnumerable throws
                 // InvalidCastException. A null result passes through the cast.
                 var recipients = (List<string>)GetNotificationRecipients(repositoryId, configuration);
@@ -302,7 +297,9 @@ namespace IntegrationsUtil
                 // Recipients come from the repository's configuration in the DynamoDB table named
                 // by CONFIG_TABLE_NAME.
                 var dynamoXml = new DynamoXmlConfig<Web.Util.Cloud.DocuSignConfig>(EventLogger, new Web.Util.Cloud.DocuSignDynamo(configTableName), repositoryId, TimeSpan.FromMinutes(5), "~/Config/", "Config.xml", configuration, false);
-                return dynamoXml.ConfigData.ErrorNotifications.Recipients;
+                // A repository with no configuration row, or one without ErrorNotifications, has
+                // no recipients.
+                return dynamoXml.ConfigData?.ErrorNotifications?.Recipients;
             }
             else
             {

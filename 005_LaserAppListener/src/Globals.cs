@@ -78,33 +78,26 @@ namespace LaserAppListener
         {
             get
             {
-                // Logs in lazily on first use. If login or the license check throws, the field is
-                // reset to null so the next call retries instead of returning a half-made session.
-                if (s_sessionInstance == null)
+                // Logs in lazily on first use. The new session is checked for the license before
+                // it is stored, so no other request ever sees an unlicensed session; if login or
+                // the check throws, nothing is stored and the next call retries.
+                ObnevioSession sessionInstance = s_sessionInstance;
+                if (sessionInstance == null)
                 {
-                    try
-                    {
-                        AppConfigurationData appData = AppConfigData;
-                        LoginInfoClass login = appData.LoginInfo;
-                        s_sessionInstance = ObnevioSession.CreateInstance(
-                           server: login.ObnevioServer,
-                           port: login.ObnevioPortNumber,
-                           useTLS: login.UseTLS,
-                           repository: login.ObnevioRepository,
-                           username: login.ObnevioUserName,
-                           password: login.GetUnencryptedObnevioPassword());
+                    AppConfigurationData appData = AppConfigData;
+                    LoginInfoClass login = appData.LoginInfo;
+                    sessionInstance = ObnevioSession.CreateInstance(
+                       server: login.ObnevioServer,
+                       port: login.ObnevioPortNumber,
+                       useTLS: login.UseTLS,
+                       repository: login.ObnevioRepository,
+                       username: login.ObnevioUserName,
+                       password: login.GetUnencryptedObnevioPassword());
 
-                        CheckLicenseFeature(s_sessionInstance.Session);
-                    } 
-                    catch (Exception)
-                    {
-                        // Without this reset, an unlicensed session would stay cached and be
-                        // handed out on later calls.
-                        s_sessionInstance = null;
-                        throw;
-                    }
+                    CheckLicenseFeature(sessionInstance.Session);
+                    s_sessionInstance = sessionInstance;
                 }// if null
-                return s_sessionInstance;
+                return sessionInstance;
             }
             set
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 
 namespace Obnevio.StorageCenter.Memory
@@ -6,8 +7,8 @@ namespace Obnevio.StorageCenter.Memory
     public partial class MemoryStorage
     {
         /// <summary>
-        /// Memory storage has no expiry, so refreshing only answers whether the primary key is
-        /// held in the item, dictionary or set table.
+        /// Memory storage has no expiry, so refreshing only answers whether an item, dictionary or
+        /// set is held under the primary key.
         /// </summary>
         public bool Refresh(string primaryKey, ReadonlyCacheOptions options) { return this.Refresh(primaryKey); }
 
@@ -34,13 +35,18 @@ namespace Obnevio.StorageCenter.Memory
             {
                 try
                 {
-                    string safePK = StringUtil.SafeItemKey(primaryKey);
-                    bool exists = objectStorage.ContainsKey(primaryKey) || dictStorage.ContainsKey(primaryKey) || setStorage.ContainsKey(primaryKey);
+                    string processedPrimaryKey = StringUtil.SafeItemKey(primaryKey);
 
-                    if (exists) { context.Logger.Info($"Memory storage refreshed {safePK}.\r\n"); }
-                    else { context.Logger.Warn($"Memory storage failed to refresh {safePK}.\r\n"); }
+                    // A read that misses leaves an empty table behind, so only a table that holds
+                    // an item counts.
+                    bool refreshFlag = (objectStorage.TryGetValue(primaryKey, out ConcurrentDictionary<string, object> table) && !table.IsEmpty)
+                        || dictStorage.ContainsKey(primaryKey)
+                        || setStorage.ContainsKey(primaryKey);
 
-                    return exists;
+                    if (refreshFlag) { context.Logger.Info($"Memory storage refreshed {processedPrimaryKey}.\r\n"); }
+                    else { context.Logger.Warn($"Memory storage failed to refresh {processedPrimaryKey}.\r\n"); }
+
+                    return refreshFlag;
                 }
                 catch (Exception exc)
                 {

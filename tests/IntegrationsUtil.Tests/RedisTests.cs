@@ -162,5 +162,19 @@ namespace IntegrationsUtil.Tests
             }
             Assert.Null(EmailErrorNotifications.Instance);
         }
+
+        [Fact]
+        public void NotifyImmediate_WithoutAConfigurationRowOrRepository_GivesFalseAndKeepsTheErrors()
+        {
+            string table = LocalDynamo.NewTable(), repo = NewRepo();
+            using (var notifications = new TimedNotifications(m_redis, new ListLogger(), Configuration(table)))
+            {
+                notifications.WriteErrorMessage("Import failed", MessageLevel.Error, repo);
+                Assert.False(notifications.NotifyImmediate(repo, Configuration(table)));
+                Assert.False(notifications.NotifyImmediate(null, Configuration(table)));
+                Assert.Single(m_redis.ReadErrors(repo));
+            }
+            m_redis.ClearErrors(repo);
+        }
     }
 }

@@ -83,6 +83,23 @@ namespace LaserAppListener.Tests
         }
 
         [Fact]
+        public void OneFormMultiFormImportGivesThePageWithItsLinks()
+        {
+            Session session = LogIn();
+            string xml = System.Text.RegularExpressions.Regex.Replace(Post.Anywhere(true, "Form C", "Form D"), "<FORM file='F1'.*?</FORM>", "");
+            Service.WithConfig(() =>
+            {
+                var post = new LaserAppAnywherePost(xml, Config);
+                var ids = (List<DocumentIDInfo>)Import(new ReceivePDFLAAnywhereController(), "ImportLaserAppAnywherePostToLF", post, session);
+                string page = Encoding.UTF8.GetString(ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(post, ids, false).FileContents);
+                Assert.Contains("Form C (version 1.0)</br>", page);
+                Assert.Contains($"href='https://localhost/WebAccess/ElectronicFile.aspx?db=LaserApp&id={ids[0].DocID}'>Form</a>", page);
+                Assert.Contains($"href='https://localhost/WebAccess/index.aspx?db=LaserApp#id={ids[0].ParentfolderID};view=browse'>Parent folder</a>", page);
+            }, @"<TargetFolder>\LaserApp\%(ContactRecord.ClientLastName), %(ContactRecord.ClientFirstName)</TargetFolder>", @"<TargetFolder>\Anywhere\%(ContactRecord.ContactName)</TargetFolder>",
+               "<ObnevioWebAccessURL></ObnevioWebAccessURL>", "<ObnevioWebAccessURL>https://localhost/WebAccess</ObnevioWebAccessURL>");
+        }
+
+        [Fact]
         public void TokensReadEachPartOfASingleFormPost()
         {
             var post = new LaserAppPost(Service.Sample, Config);

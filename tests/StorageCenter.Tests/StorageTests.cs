@@ -64,6 +64,7 @@ namespace StorageCenter.Tests
             var hub = Hub();
             var storage = hub.CreateStorageCenter().GetPersistentStorage(tech);
             var pk = Key("item");
+            Assert.Null(Fresh(hub, tech).Get<string>(pk, "a"));  // a read that misses stores nothing
             Assert.False(storage.Refresh(pk, Ttl));
 
             storage.Set(pk, "a", Ttl, "va");

@@ -104,7 +104,7 @@ namespace LaserAppListener.Helper
             int index = 0;
             if (createdDocumentInfo.Count == 1)
             {
-                forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, this.SingleForm.name, this.SingleForm.majv, this.SingleForm.minv, createdDocumentInfo[index].ParentfolderID);
+                forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, Forms[index].name, Forms[index].majv, Forms[index].minv, createdDocumentInfo[index].ParentfolderID);
 
             }
             else
