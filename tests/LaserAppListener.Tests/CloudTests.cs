@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using App.Metrics.Formatters.Prometheus;
+using IntegrationsUtil.Tests;
 using LaserAppListener.Controllers;
 using LaserAppListener.Helper;
 using Obnevio.RepositoryAccess;
@@ -29,7 +30,8 @@ namespace LaserAppListener.Tests
             string metadata = Path.Combine(Service.Root, "metadata.json");
             File.WriteAllText(metadata, "{ \"" + Service.CloudRepository + "\": { \"CustomerId\": \"ACC-1\", \"AcsSharedSecret\": \"secret\" } }");
             RepositoryServer.AddRepository(Service.CloudRepository + ".lfs.service.consul", Service.CloudRepository, null, null, "ACC-1");
-            string[] values = { "true", LocalDynamo.Table(Service.CloudRepository, config), LocalDynamo.Table(Service.CloudRepository, trustedApp), metadata };
+            string Table(string xml) { string table = LocalDynamo.NewTable(); LocalDynamo.Put(table, Service.CloudRepository, xml); return table; }
+            string[] values = { "true", Table(config), Table(trustedApp), metadata };
             for (int i = 0; i < Settings.Length; i++) Environment.SetEnvironmentVariable(Settings[i], values[i]);
             Factory = new ListenerFactory();
             Client = Factory.CreateClient();

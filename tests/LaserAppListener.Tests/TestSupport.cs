@@ -6,9 +6,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Amazon.DynamoDBv2;
-using Amazon.DynamoDBv2.Model;
-using Amazon.Runtime;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
@@ -153,36 +150,6 @@ namespace LaserAppListener.Tests
             const string common = "<RepData><rep_First>Ann</rep_First><rep_Last>Lee</rep_Last></RepData><ContactRecord><ContactName>John Smith</ContactName></ContactRecord><BrokerData><BrokerName>Acme</BrokerName></BrokerData>";
             if (names.Length == 1) return Form(names[0], 0).Replace("<FieldMappings>", common + "<FieldMappings>");
             return "<LASMultiForm>" + string.Concat(names.Select(Form)) + common + "</LASMultiForm>";
-        }
-    }
-
-    /// <summary>Tables in the local DynamoDB named by DYNAMODB_SERVICE_URL (dynalite, started by tests/run).</summary>
-    public static class LocalDynamo
-    {
-        private static AmazonDynamoDBClient Client() => new AmazonDynamoDBClient(new BasicAWSCredentials("local", "local"),
-            new AmazonDynamoDBConfig { ServiceURL = Environment.GetEnvironmentVariable("DYNAMODB_SERVICE_URL") ?? "http://127.0.0.1:4567", AuthenticationRegion = "us-east-1" });
-
-        /// <summary>A new table holding the XML for the tag as the Web.Util.Cloud tables read it.</summary>
-        public static string Table(string tag, string xml)
-        {
-            string name = "la-" + Guid.NewGuid().ToString("N");
-            using (var client = Client())
-            {
-                client.CreateTableAsync(new CreateTableRequest
-                {
-                    TableName = name,
-                    KeySchema = new List<KeySchemaElement> { new KeySchemaElement("RepositoryId", KeyType.HASH) },
-                    AttributeDefinitions = new List<AttributeDefinition> { new AttributeDefinition("RepositoryId", ScalarAttributeType.S) },
-                    BillingMode = BillingMode.PAY_PER_REQUEST
-                }).GetAwaiter().GetResult();
-                Service.Eventually(() => client.DescribeTableAsync(name).GetAwaiter().GetResult().Table.TableStatus == TableStatus.ACTIVE);
-                client.PutItemAsync(name, new Dictionary<string, AttributeValue>
-                {
-                    { "RepositoryId", new AttributeValue { S = tag } },
-                    { "ConfigXml", new AttributeValue { S = xml } }
-                }).GetAwaiter().GetResult();
-            }
-            return name;
         }
     }
 }
