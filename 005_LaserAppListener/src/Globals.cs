@@ -53,6 +53,7 @@ namespace LaserAppListener
         /// does not give a fresh login.
         /// </summary>
         private static ObnevioSession s_sessionInstance = null;
+        private static readonly object s_sessionLock = new object();
 
         /// Throws if not licensed.
         private static void CheckLicenseFeature(Obnevio.RepositoryAccess.Session sess)
@@ -78,26 +79,30 @@ namespace LaserAppListener
         {
             get
             {
-                // Logs in lazily on first use. The new session is checked for the license before
-                // it is stored, so no other request ever sees an unlicensed session; if login or
-                // the check throws, nothing is stored and the next call retries.
-                ObnevioSession sessionInstance = s_sessionInstance;
-                if (sessionInstance == null)
+                // Logs in lazily on first use, one request at a time. The new session is checked
+                // for the license before it is stored, so no other request ever sees an unlicensed
+                // session; if login or the check throws, nothing is stored and the next call
+                // retries.
+                lock (s_sessionLock)
                 {
-                    AppConfigurationData appData = AppConfigData;
-                    LoginInfoClass login = appData.LoginInfo;
-                    sessionInstance = ObnevioSession.CreateInstance(
-                       server: login.ObnevioServer,
-                       port: login.ObnevioPortNumber,
-                       useTLS: login.UseTLS,
-                       repository: login.ObnevioRepository,
-                       username: login.ObnevioUserName,
-                       password: login.GetUnencryptedObnevioPassword());
+                    ObnevioSession sessionInstance = s_sessionInstance;
+                    if (sessionInstance == null)
+                    {
+                        AppConfigurationData appData = AppConfigData;
+                        LoginInfoClass login = appData.LoginInfo;
+                        sessionInstance = ObnevioSession.CreateInstance(
+                           server: login.ObnevioServer,
+                           port: login.ObnevioPortNumber,
+                           useTLS: login.UseTLS,
+                           repository: login.ObnevioRepository,
+                           username: login.ObnevioUserName,
+                           password: login.GetUnencryptedObnevioPassword());
 
-                    CheckLicenseFeature(sessionInstance.Session);
-                    s_sessionInstance = sessionInstance;
-                }// if null
-                return sessionInstance;
+                        CheckLicenseFeature(sessionInstance.Session);
+                        s_sessionInstance = sessionInstance;
+                    }// if null
+                    return sessionInstance;
+                }
             }
             set
             {
@@ -201,8 +206,9 @@ namespace LaserAppListener
                     }
                     catch (Exception)
                     {
-                        // Clears the partial session so the next access retries the full login.
-                        m_sessionInstance = null;
+                        // Logs out and clears the partial session so the next access retries the
+                        // full login.
+                        ClearSessionInstance();
                         throw;
                     }
                 }// if null

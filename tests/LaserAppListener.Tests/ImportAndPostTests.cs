@@ -143,6 +143,12 @@ namespace LaserAppListener.Tests
             Assert.False(post.FormFieldData.ContainsKey("Beneficiary"));  // no .xsl for it
             var outside = new LaserAppPost(Service.Sample.Replace("file=\"AccountApplication\"", "file=\"../Outside\""), Config);
             Assert.Null(outside.FormFieldData["../Outside"]);
+            // the same form twice
+            var twice = new LaserAppPost(Post.Multi().Replace("file='Beneficiary'", "file='AccountApplication'"), Config);
+            Assert.Equal("Acme Brokers", twice.ReplaceTokens(Logger, "%(CustomFormData.AccountApplication.Broker)"));
+            File.WriteAllText(Path.Combine(Service.App, "Config", "F0.xsl"), xsl);
+            var anywhere = new LaserAppAnywherePost(Post.Anywhere(true, "Form A", "Form B").Replace("file='F1'", "file='F0'"), Config);
+            Assert.Equal("Acme|Acme", anywhere.ReplaceTokens(Logger, "%(CustomFormData.F0.Broker)|%(CustomFormData.1.Broker)"));
         }
 
         [Fact]
@@ -182,6 +188,15 @@ namespace LaserAppListener.Tests
             page = Page(ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(new LaserAppPost(Service.Sample.Replace("\"LastName\":\"Lee\"", "\"Last\":\"Lee\""), config), ids, true));
             Assert.Contains("<p style=\"display:none;\">", page);
             Assert.Contains("Sent by: Unknown</p>", page);
+
+            // markup in the posted names is shown as text; a post without user data is sent by Unknown
+            page = Page(ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(new LaserAppPost(Service.Sample.Replace(">John<", ">&lt;b&gt;John<")
+                .Replace("<User1>{\"FirstName\":\"Ann\",\"LastName\":\"Lee\"}</User1>", ""), config), ids, true));
+            Assert.Contains("Client: &lt;b&gt;John Smith</p>", page);
+            Assert.Contains("Sent by: Unknown</p>", page);
+            page = Page(ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(new LaserAppAnywherePost(Post.Anywhere(true, "&lt;i&gt;Form").Replace(">John Smith<", ">&lt;b&gt;John<"), config), new List<DocumentIDInfo> { new DocumentIDInfo(11, 7) }, false));
+            Assert.Contains("Client: &lt;b&gt;John</p>", page);
+            Assert.Contains("&lt;i&gt;Form (version 1.0)", page);
         }
 
         [Fact]

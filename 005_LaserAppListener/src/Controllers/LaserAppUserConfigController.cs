@@ -141,6 +141,7 @@ namespace LaserAppListener.Controllers
                 if (global == null)
                 {
                     global = Globals.GetGlobals(repositoryId);
+                    HttpContext.Response.RegisterForDispose(global);
                 }
 
                 ObnevioSession lfSession = global.ObnevioSessionInstance;

@@ -40,6 +40,7 @@ namespace LaserAppListener.Controllers
         {
             m_repository = repo;
             m_global = Globals.GetGlobals(repo);
+            HttpContext.Response.RegisterForDispose(m_global);
 
             AppMetrics appMetrics = AppMetrics.GetAppMetrics();
             string endpointName = "ReceivePDF";
@@ -93,6 +94,7 @@ namespace LaserAppListener.Controllers
             
             uriBuilder.Scheme = request.Scheme;
             uriBuilder.Host = request.Host.Host;
+            uriBuilder.Port = request.Host.Port ?? -1;
             uriBuilder.Path = request.Path.ToString();
             uriBuilder.Query = request.QueryString.ToString();
 
@@ -135,8 +137,8 @@ namespace LaserAppListener.Controllers
             }
             evalTargetDocumentName = MyStringExtensions.TruncateIfTooLong(logger, evalTargetDocumentName, 255);
 
-            FolderInfo userFolderInfo = EntryHelper.GetOrBuildFolderPath(evalTargetFolderString, session );
-            var docInfo = new DocumentInfo(session);
+            using FolderInfo userFolderInfo = EntryHelper.GetOrBuildFolderPath(evalTargetFolderString, session );
+            using var docInfo = new DocumentInfo(session);
             docInfo.Create(userFolderInfo, evalTargetDocumentName, EntryNameOption.AutoRename);
 
             //update the doc with the pdf
@@ -158,9 +160,6 @@ namespace LaserAppListener.Controllers
 
             idDictionary.Add("FolderID", userFolderInfo.Id);
             idDictionary.Add("DocumentID", docInfo.Id);
-
-            docInfo.Dispose();
-            userFolderInfo.Dispose();
 
             return idDictionary;
         }

@@ -30,6 +30,7 @@ namespace LaserAppListener.Controllers
         {
             m_repository = repo;
             m_global = Globals.GetGlobals(repo);
+            HttpContext.Response.RegisterForDispose(m_global);
             AppMetrics appMetrics = AppMetrics.GetAppMetrics();
             string endpointName = "ReceivePDFLAAnywhere";
 

@@ -50,9 +50,9 @@ namespace LaserAppListener.Helper
             // Cloud mode needs the repo name as query parameter
             if (Program.Configuration["RUNNING_IN_CLOUD"] == "true" && !string.IsNullOrEmpty(repoName))
             {
-                // The repo name is appended without URL encoding. It is added only in cloud mode
-                // and only when it is not empty.
-                url += string.Format("?repo={0}", repoName);
+                // The repo name is URL encoded. It is added only in cloud mode and only when it is
+                // not empty.
+                url += string.Format("?repo={0}", Uri.EscapeDataString(repoName));
             }
 
             return url;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using System.Xml.Xsl;
 using static LaserAppAnywhereData;
@@ -58,7 +59,7 @@ namespace LaserAppListener.Helper
                             var customformdata = ExtractCustomData(this.XmlDoc, formID);
                             if (customformdata != null)
                             {
-                                this.formFieldData.Add(formID, customformdata);
+                                this.formFieldData[formID] = customformdata;
                                 this.formFieldData.Add(i.ToString(), customformdata);
                             }
                         }
@@ -88,7 +89,7 @@ namespace LaserAppListener.Helper
             string forms = "";
             foreach (FORM form in Forms)
             {
-                forms += string.Format(FORM_LINE_TEMPLATE, form.name, form.majv, form.minv);
+                forms += string.Format(FORM_LINE_TEMPLATE, WebUtility.HtmlEncode(form.name), form.majv, form.minv);
             }
             return oldContent.Replace("%(PlaceHolder for forms list)", forms);
         }
@@ -104,14 +105,14 @@ namespace LaserAppListener.Helper
             int index = 0;
             if (createdDocumentInfo.Count == 1)
             {
-                forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, Forms[index].name, Forms[index].majv, Forms[index].minv, createdDocumentInfo[index].ParentfolderID);
+                forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(Forms[index].name), Forms[index].majv, Forms[index].minv, createdDocumentInfo[index].ParentfolderID);
 
             }
             else
             {
                 foreach (FORM form in Forms)
                 {
-                    forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, form.name, form.majv, form.minv, createdDocumentInfo[index].ParentfolderID);
+                    forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(form.name), form.majv, form.minv, createdDocumentInfo[index].ParentfolderID);
                     index++;
                 }
 
@@ -123,12 +124,12 @@ namespace LaserAppListener.Helper
         {
             var newContent = "";
 
-            newContent = oldContent.Replace("%(Client)", this.ContactRecord.ContactName);
+            newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(this.ContactRecord.ContactName));
             string FirstName = this.RepData.rep_First;
             string LastName = this.RepData.rep_Last;
             if (!String.IsNullOrEmpty(FirstName) && !String.IsNullOrEmpty(LastName))
             {
-                newContent = newContent.Replace("%(SendBy)", string.Format("{0} {1}", FirstName, LastName));
+                newContent = newContent.Replace("%(SendBy)", WebUtility.HtmlEncode(string.Format("{0} {1}", FirstName, LastName)));
             }
             else
             {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using System.Xml.Xsl;
 using Newtonsoft.Json;
@@ -56,7 +57,7 @@ namespace LaserAppListener.Helper
                             string formID = this.MultiForm.FORM[i].file;
                             var customformdata = ExtractCustomData(NLogLogger.Instance, this.XmlDoc, formID);
                             if (customformdata != null)
-                                this.formFieldData.Add(formID, customformdata);
+                                this.formFieldData[formID] = customformdata;
                         }
                     }
                 }
@@ -91,7 +92,7 @@ namespace LaserAppListener.Helper
             string forms = "";
             foreach (SyroDor.FORM form in Forms)
             {
-                forms += string.Format(FORM_LINE_TEMPLATE, form.name, form.majv, form.minv);
+                forms += string.Format(FORM_LINE_TEMPLATE, WebUtility.HtmlEncode(form.name), form.majv, form.minv);
             }
             return oldContent.Replace("%(PlaceHolder for forms list)", forms);
         }
@@ -99,13 +100,13 @@ namespace LaserAppListener.Helper
         public string UpdateSubmissionInfo(string oldContent)
         {
             var newContent = "";
-            newContent = oldContent.Replace("%(Client)", string.Format("{0} {1}", this.ContactRecord.ClientFirstName, this.ContactRecord.ClientLastName)); // ContactRecord->{ClientFirstName} %26 ContactRecord->{ClientLastName}
+            newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(string.Format("{0} {1}", this.ContactRecord.ClientFirstName, this.ContactRecord.ClientLastName))); // ContactRecord->{ClientFirstName} %26 ContactRecord->{ClientLastName}
 
             string userFirstName = "";
             string userLastName = "";
             if (UserCustomData.TryGetValue("FirstName", out userFirstName) && UserCustomData.TryGetValue("LastName", out userLastName))
             {
-                newContent = newContent.Replace("%(SendBy)", string.Format("{0} {1}", userFirstName, userLastName));
+                newContent = newContent.Replace("%(SendBy)", WebUtility.HtmlEncode(string.Format("{0} {1}", userFirstName, userLastName)));
             }
             else
             {
@@ -152,7 +153,7 @@ namespace LaserAppListener.Helper
                 Forms[0] = SingleForm;
             }
 
-            Dictionary<string, string> pairs = JsonConvert.DeserializeObject<Dictionary<string, string>>(ControlData.User1);
+            Dictionary<string, string> pairs = JsonConvert.DeserializeObject<Dictionary<string, string>>(ControlData.User1 ?? "") ?? new Dictionary<string, string>();
 
             UserCustomData = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             foreach (var key in pairs.Keys)
