@@ -53,8 +53,7 @@ namespace Obnevio.StorageCenter.Redis
 		}
 
 		/// <summary>
-		/// Publish failures are logged rather than thrown; the result is true whether or not the
-		/// publish succeeded.
+		/// Publish failures are logged rather than thrown, and the result is then false.
 		/// </summary>
 		public bool SendMessage(BaseBroadcastMessage message)
 		{
@@ -68,12 +67,13 @@ namespace Obnevio.StorageCenter.Redis
 			catch (Exception exceptionDuringTry)
 			{
 				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+				return false;
 			}
 			return true;
 		}
 
 		/// <summary>
-		/// Async form of SendMessage with the same logging and the same true result on failure.
+		/// Async form of SendMessage with the same logging and the same false result on failure.
 		/// </summary>
 		public async Task<bool> SendMessageAsync(BaseBroadcastMessage message)
 		{
@@ -85,6 +85,7 @@ namespace Obnevio.StorageCenter.Redis
 			catch (Exception exceptionDuringTry)
 			{
 				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+				return false;
 			}
 			return true;
 		}

@@ -300,6 +300,16 @@ namespace StorageCenter.Tests
             var message = Assert.IsType<TextMessage>(await got.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal("hello", message.Text);
             Assert.Equal(0, other);
+
+            if (tech == StorageTech.Redis)
+            {
+                // A publish on a lost connection is reported as failed.
+                var lostRedis = ConnectionMultiplexer.Connect(Environment.GetEnvironmentVariable("STORAGE_REDIS") ?? "127.0.0.1:6379");
+                var lost = new RedisMessageBroadCastCenter(lostRedis, Key("channel"), context);
+                lostRedis.Close();
+                Assert.False(lost.SendMessage(new TextMessage { Guid = Guid.NewGuid(), Title = "news" }));
+                Assert.False(await lost.SendMessageAsync(new TextMessage { Guid = Guid.NewGuid(), Title = "news" }));
+            }
         }
 
         [Fact]
