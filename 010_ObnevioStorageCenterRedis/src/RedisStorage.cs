@@ -1284,6 +1284,8 @@ namespace Obnevio.StorageCenter.Redis
 
                 //A cache by primary keys to store all changed cells belonging to this primary key.
                 Dictionary<string, List<CellRefreshPackage>> cells2Persist = new Dictionary<string, List<CellRefreshPackage>>();
+                // The cell of each package, whose status is reset once its hash is written.
+                Dictionary<CellRefreshPackage, IStorageCell> packagedCells = new Dictionary<CellRefreshPackage, IStorageCell>();
 
                 foreach (var cell in cells)
                 {
@@ -1293,9 +1295,7 @@ namespace Obnevio.StorageCenter.Redis
                     if (refreshPackage.HasChange)
                     {
                         result++;
-                        // The cell status is reset as soon as the cell is packaged, before the
-                        // Redis write in the second loop.
-                        cell.ResetCellStatus(refreshPackage);
+                        packagedCells[refreshPackage] = cell;
 
                         // A null payload is stored as an empty byte array, so the field is still
                         // written and is not left out of the batch.
@@ -1324,6 +1324,9 @@ namespace Obnevio.StorageCenter.Redis
                     // All fields for this primary key go in one HashSet. A duplicate secondary key
                     // in the batch is written in list order, so the last entry wins.
                     this.context.RetryBackoffPolicy.Execute(ctx => this.redisDB.HashSet(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
+                    // The cells count as saved only after the write, so a failed write keeps
+                    // their changes for a later save.
+                    foreach (var package in kvp.Value) packagedCells[package].ResetCellStatus(package);
                     this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
                     // KeyExpire returns false when the key does not exist. The fields are written first,
                     // so a new hash gets its TTL; a failed refresh is only logged.
@@ -1356,6 +1359,7 @@ namespace Obnevio.StorageCenter.Redis
 
                 //A cache by primary keys to store all changed cells belonging to this primary key.
                 Dictionary<string, List<CellRefreshPackage>> cells2Persist = new Dictionary<string, List<CellRefreshPackage>>();
+                Dictionary<CellRefreshPackage, IStorageCell> packagedCells = new Dictionary<CellRefreshPackage, IStorageCell>();
 
                 foreach (var cell in cells)
                 {
@@ -1363,9 +1367,7 @@ namespace Obnevio.StorageCenter.Redis
                     if (refreshPackage.HasChange)
                     {
                         count++;
-                        // The cell status is reset as soon as the cell is packaged, before the
-                        // Redis write.
-                        cell.ResetCellStatus(refreshPackage);
+                        packagedCells[refreshPackage] = cell;
 
                         // A null payload is stored as an empty byte array, so the field is still
                         // written.
@@ -1389,6 +1391,8 @@ namespace Obnevio.StorageCenter.Redis
                     string safePK = StringUtil.SafeItemKey(primaryKey);
                     // All fields for this primary key are written in one HashSet call.
                     await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
+                    // The cells count as saved only after the write.
+                    foreach (var package in kvp.Value) packagedCells[package].ResetCellStatus(package);
                     this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
                     // Expired after the write, so a new hash gets its TTL; a failure is only logged.
                     if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))

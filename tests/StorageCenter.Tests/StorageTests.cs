@@ -156,6 +156,23 @@ namespace StorageCenter.Tests
         }
 
         [Fact]
+        public async Task RedisBatchSaveThatFailsKeepsItsChangesForTheNextSave()
+        {
+            var hub = Hub();
+            var center = hub.CreateStorageCenter();
+            var pk = Key("failed");
+            Db.StringSet(pk, "no hash");
+            var a = center.GetPersistentStorage(StorageTech.Redis).GetPersistedItem<string>(pk, "a", Opts);
+            a.Value = "A";
+            center.AddCellToPersistList(a);
+            Assert.Throws<RedisServerException>(() => center.PersistAllAddedCells(Opts));
+            await Assert.ThrowsAsync<RedisServerException>(() => center.PersistAllAddedCellsAsync(Opts));
+            Db.KeyDelete(pk);
+            await center.PersistAllAddedCellsAsync(Opts);
+            Assert.Equal("A", Fresh(hub, StorageTech.Redis).Get<string>(pk, "a"));
+        }
+
+        [Fact]
         public void RedisCellSavedBackToItsReadValueIsWritten()
         {
             var hub = Hub();
