@@ -132,13 +132,13 @@ namespace Obnevio.StorageCenter.Redis
                 try
                 {
                     string safePK = StringUtil.SafeItemKey(primaryKey);
-                    // The policy runs the lambda and returns its Task, which is awaited here. The
-                    // deleted flag comes from that awaited result.
-                    if (tempScopedCache != null && await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyTypeAsync(primaryKey), CreatePollyContext()) == RedisType.Hash)
+                    // The policy retries each awaited call, and the deleted flag comes from its
+                    // result.
+                    if (tempScopedCache != null && await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.KeyTypeAsync(primaryKey), CreatePollyContext()) == RedisType.Hash)
                     {
-                        foreach (var field in await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashKeysAsync(primaryKey), CreatePollyContext())) tempScopedCache.Delete(primaryKey + "/" + field);
+                        foreach (var field in await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.HashKeysAsync(primaryKey), CreatePollyContext())) tempScopedCache.Delete(primaryKey + "/" + field);
                     }
-                    var result = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyDeleteAsync(primaryKey), CreatePollyContext());
+                    var result = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.KeyDeleteAsync(primaryKey), CreatePollyContext());
                     // The local copy is removed after the remote delete. This stops later reads in
                     // the same scope from returning a value that no longer exists remotely.
                     tempScopedCache?.Delete(primaryKey);
@@ -167,7 +167,7 @@ namespace Obnevio.StorageCenter.Redis
                 {
                     string safePK = StringUtil.SafeItemKey(primaryKey);
                     string safeSK = StringUtil.SafeItemKey(secondaryKey);
-                    var result = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashDeleteAsync(primaryKey, secondaryKey), CreatePollyContext());
+                    var result = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.HashDeleteAsync(primaryKey, secondaryKey), CreatePollyContext());
                     // The scoped cache stores hash fields under primaryKey/secondaryKey.
                     tempScopedCache?.Delete(primaryKey + "/" + secondaryKey);
                     this.context.Logger.Info($"Redis key {safePK}/{safeSK} deleted successfully. \n\r");
@@ -244,8 +244,8 @@ namespace Obnevio.StorageCenter.Redis
                 try
                 {
                     string safePK = StringUtil.SafeItemKey(primaryKey);
-                    var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashIncrementAsync(primaryKey, secondaryKey), CreatePollyContext());
-                    if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
+                    var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashIncrementAsync(primaryKey, secondaryKey), CreatePollyContext());
+                    if (await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                     {
                         this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
                     }
@@ -259,7 +259,7 @@ namespace Obnevio.StorageCenter.Redis
                     // once: 99999 is followed by 100000, and then by 1.
                     if (result > maxIntValue)
                     {
-                        await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashDeleteAsync(primaryKey, secondaryKey), CreatePollyContext());
+                        await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashDeleteAsync(primaryKey, secondaryKey), CreatePollyContext());
                     }
 
                     return (int)result;
@@ -414,9 +414,9 @@ namespace Obnevio.StorageCenter.Redis
 
                     if (!options.EnforceLatest)
                     {
-                        // The policy returns the lambda's Task. The RedisValue comes from awaiting
-                        // it.
-                        var storageGet = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
+                        // The policy retries the awaited call. The RedisValue comes from its
+                        // result.
+                        var storageGet = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
                         if (storageGet.HasValue)
                         {
                             // A stored value that deserializes to null is treated as a miss, and
@@ -450,10 +450,10 @@ namespace Obnevio.StorageCenter.Redis
 
                         // The field is written before KeyExpire, so the hash exists when its TTL
                         // is set.
-                        var cacheSetSuccess = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, secondaryKey, binData), CreatePollyContext());
+                        var cacheSetSuccess = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashSetAsync(primaryKey, secondaryKey, binData), CreatePollyContext());
                         // The TTL covers the whole hash under primaryKey and is reset on every
                         // write.
-                        if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
+                        if (await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                         {
                             this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
                         }
@@ -516,7 +516,7 @@ namespace Obnevio.StorageCenter.Redis
 
                     if (!options.EnforceLatest)
                     {
-                        var storageGet = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
+                        var storageGet = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
                         if (storageGet.HasValue)
                         {
                             // A stored value that deserializes to null is treated as a miss, and
@@ -548,8 +548,8 @@ namespace Obnevio.StorageCenter.Redis
 
                         // The field is written before KeyExpire, so the hash exists when its TTL
                         // is set.
-                        var cacheSetSuccess = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, secondaryKey, binData), CreatePollyContext());
-                        if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
+                        var cacheSetSuccess = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashSetAsync(primaryKey, secondaryKey, binData), CreatePollyContext());
+                        if (await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                         {
                             this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
                         }
@@ -1172,14 +1172,14 @@ namespace Obnevio.StorageCenter.Redis
                         this.context.Logger.Info($"Redis taking { safeKey} with value { StringUtil.SafeItemKey(value)} with timespan {options.LockLifeTime.Value}...");
                         // value identifies the holder, and the same value is needed to extend or
                         // release the lock.
-                        var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.LockTakeAsync(key, value, options.LockLifeTime.Value), CreatePollyContext());
+                        var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.LockTakeAsync(key, value, options.LockLifeTime.Value), CreatePollyContext());
                         this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                         return result;
                     }
                     else
                     {
                         this.context.Logger.Info($"Redis taking { safeKey} with value { StringUtil.SafeItemKey(value)} with infinite timespan...");
-                        var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.LockTakeAsync(key, value, TimeSpan.MaxValue), CreatePollyContext());
+                        var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.LockTakeAsync(key, value, TimeSpan.MaxValue), CreatePollyContext());
                         this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                         return result;
                     }
@@ -1249,14 +1249,14 @@ namespace Obnevio.StorageCenter.Redis
                     {
                         this.context.Logger.Info($"Redis extending { safeKey} with value { StringUtil.SafeItemKey(value)} with timespan {options.LockLifeTime.Value}...");
                         // Extending succeeds only if value matches the current holder.
-                        var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.LockExtendAsync(key, value, options.LockLifeTime.Value), CreatePollyContext());
+                        var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.LockExtendAsync(key, value, options.LockLifeTime.Value), CreatePollyContext());
                         this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                         return result;
                     }
                     else
                     {
                         this.context.Logger.Info($"Redis extending { safeKey} with value { StringUtil.SafeItemKey(value)} with infinite timespan...");
-                        var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.LockExtendAsync(key, value, TimeSpan.MaxValue), CreatePollyContext());
+                        var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.LockExtendAsync(key, value, TimeSpan.MaxValue), CreatePollyContext());
                         this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                         return result;
                     }
@@ -1390,12 +1390,12 @@ namespace Obnevio.StorageCenter.Redis
                     String primaryKey = kvp.Key;
                     string safePK = StringUtil.SafeItemKey(primaryKey);
                     // All fields for this primary key are written in one HashSet call.
-                    await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.HashSetAsync(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
+                    await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.HashSetAsync(primaryKey, kvp.Value.Select(x => new HashEntry(x.SecondaryKey, x.Data)).ToArray()), CreatePollyContext());
                     // The cells count as saved only after the write.
                     foreach (var package in kvp.Value) packagedCells[package].ResetCellStatus(package);
                     this.context.Logger.Info($"Redis key {safePK} set or updated {kvp.Value.Count} entries. \n\r");
                     // Expired after the write, so a new hash gets its TTL; a failure is only logged.
-                    if (await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
+                    if (await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(primaryKey, options.TimeoutSpan), CreatePollyContext()))
                     {
                         this.context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {options.TimeoutSpan}. \n\r");
                     }
@@ -1492,7 +1492,7 @@ namespace Obnevio.StorageCenter.Redis
                 {
                     string safeKey = StringUtil.SafeItemKey(key);
                     this.context.Logger.Info($"Redis refreshing {safeKey} with timespan {options.TimeoutSpan}...");
-                    var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(key, options.TimeoutSpan), CreatePollyContext());
+                    var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(key, options.TimeoutSpan), CreatePollyContext());
                     this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                     return result;
                 }
@@ -1518,7 +1518,7 @@ namespace Obnevio.StorageCenter.Redis
                 {
                     string safeKey = StringUtil.SafeItemKey(key);
                     this.context.Logger.Info($"Redis refreshing {safeKey} with timespan {readOptions.TimeoutSpan}...");
-                    var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.KeyExpireAsync(key, readOptions.TimeoutSpan), CreatePollyContext());
+                    var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.KeyExpireAsync(key, readOptions.TimeoutSpan), CreatePollyContext());
                     this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                     return result;
                 }
@@ -1589,7 +1589,7 @@ namespace Obnevio.StorageCenter.Redis
                     string safeKey = StringUtil.SafeItemKey(key);
                     this.context.Logger.Info($"Redis releasing {safeKey} with value {StringUtil.SafeItemKey(value)}...");
                     // value must equal the one used in LockAsync, or the release returns false.
-                    var result = await this.context.RetryBackoffPolicy.Execute(async ctx => await this.redisDB.LockReleaseAsync(key, value), CreatePollyContext());
+                    var result = await this.context.RetryBackoffPolicy.ExecuteAsync(async ctx => await this.redisDB.LockReleaseAsync(key, value), CreatePollyContext());
                     this.context.Logger.Info(result ? "Success\r\n" : "Failed\r\n");
                     return result;
                 }

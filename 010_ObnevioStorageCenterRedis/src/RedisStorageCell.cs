@@ -146,9 +146,8 @@ namespace Obnevio.StorageCenter.Redis
                     //If there is no data change
                     context.Logger.Info("Redis key " + safePK + "/" + safeSK + " did not change value, don't need to save! \n\r");
 
-                    // Execute wraps an async lambda here, so the policy sees the returned task,
-                    // and faults raised later by the awaited call happen outside it.
-                    var result = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyExpireAsync(primaryKey, writeOptions.TimeoutSpan), CreatePollyContext());
+                    // ExecuteAsync waits for the call inside the policy, so its faults are retried.
+                    var result = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.KeyExpireAsync(primaryKey, writeOptions.TimeoutSpan), CreatePollyContext());
                     if (result)
                     {
                         context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {writeOptions.TimeoutSpan}. \n\r");
@@ -170,7 +169,7 @@ namespace Obnevio.StorageCenter.Redis
 
                 //Set if not exists
                 When whenToSave = writeOptions.OnlySaveIfNotExists ? When.NotExists : When.Always;
-                var setSuccess = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashSetAsync(refreshPackage.PrimaryKey, refreshPackage.SecondaryKey, refreshPackage.Data, whenToSave), CreatePollyContext());
+                var setSuccess = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.HashSetAsync(refreshPackage.PrimaryKey, refreshPackage.SecondaryKey, refreshPackage.Data, whenToSave), CreatePollyContext());
 
                 // Cell status is reset whether the field was created, overwritten or skipped.
                 ResetCellStatus(refreshPackage);
@@ -190,7 +189,7 @@ namespace Obnevio.StorageCenter.Redis
                     }
                 }
 
-                var refreshResult = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.KeyExpireAsync(primaryKey, writeOptions.TimeoutSpan), CreatePollyContext());
+                var refreshResult = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.KeyExpireAsync(primaryKey, writeOptions.TimeoutSpan), CreatePollyContext());
                 if (refreshResult)
                 {
                     context.Logger.Info($"Redis key {safePK} refresh with TTL timespan {writeOptions.TimeoutSpan}. \n\r");
@@ -266,7 +265,7 @@ namespace Obnevio.StorageCenter.Redis
 
             valueHasInitilized = true;
 
-            var redisValue = await context.RetryBackoffPolicy.Execute(async ctx => await redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
+            var redisValue = await context.RetryBackoffPolicy.ExecuteAsync(async ctx => await redisDB.HashGetAsync(primaryKey, secondaryKey), CreatePollyContext());
 
             if (!redisValue.HasValue)
             {

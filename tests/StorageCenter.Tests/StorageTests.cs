@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Obnevio.StorageCenter;
 using Obnevio.StorageCenter.Memory;
 using Obnevio.StorageCenter.Redis;
+using Polly;
 using StackExchange.Redis;
 using Xunit;
 
@@ -264,6 +265,17 @@ namespace StorageCenter.Tests
             else storage.Set(pk, "n", Ttl, 99999);
             Assert.Equal(afterCap, storage.GetNextInt(pk, "n", Opts));
             Assert.Equal(1, storage.GetNextInt(pk, "n", Opts));
+        }
+
+        [Fact]
+        public async Task RedisAsyncCallsAreRetriedByThePolicy()
+        {
+            var pk = Key("retry");
+            // The first attempt meets a key that is no hash; the policy removes it before retrying.
+            var context = new StorageContext(new EventHandlerLogger()) { RetryBackoffPolicy = Policy.Handle<RedisException>().Retry(1, (e, n) => Db.KeyDelete(pk)) };
+            var storage = Hub().CreateStorageCenter(context).GetPersistentStorage(StorageTech.Redis);
+            Db.StringSet(pk, "no hash");
+            Assert.Equal(1, await storage.GetNextIntAsync(pk, "n", Opts));
         }
 
         [Theory, InlineData(StorageTech.Memory), InlineData(StorageTech.Redis)]
