@@ -275,11 +275,12 @@ namespace Obnevio.StorageCenter.Redis
         {
             if (FullyPulled)
             {
-                // Fully pulled, both key and value must match. Remotely only the key is checked.
+                // Both key and value must match. A dictionary not yet pulled reads the value from
+                // Redis.
                 return underlyingDict.Contains(item);
             }
 
-            return context.RetryBackoffPolicy.Execute(ctx => redisDB.HashExists(dictkey, item.Key), CreatePollyContext());
+            return TryGetValue(item.Key, out T value) && EqualityComparer<T>.Default.Equals(value, item.Value);
         }
 
         public bool ContainsKey(string key)
@@ -349,6 +350,8 @@ namespace Obnevio.StorageCenter.Redis
             {
                 string safeKey = StringUtil.SafeItemKey(item.Key);
 
+                // Only an entry with this key and this value is removed.
+                if (!Contains(item)) return false;
                 underlyingDict.Remove(item.Key);
                 var result = context.RetryBackoffPolicy.Execute(ctx => redisDB.HashDelete(dictkey, item.Key), CreatePollyContext());
                 if (result)
@@ -382,12 +385,11 @@ namespace Obnevio.StorageCenter.Redis
             {
                 try
                 {
-                    // Any exception from the indexer, including Redis failures after retries, is
-                    // reported as a missing key.
+                    // A missing key is reported as false; Redis failures after retries are thrown.
                     value = this[key];
                     return true;
                 }
-                catch
+                catch (KeyNotFoundException)
                 {
                     value = default(T);
                     return false;

@@ -111,9 +111,9 @@ namespace Obnevio.StorageCenter.Redis
                 if (added)
                 {
                     // HashSet returns false when the field already existed remotely, meaning the
-                    // item was absent locally but present in Redis; the result still reports the
-                    // local add.
+                    // item was absent locally but present in Redis; the result then reports no add.
                     bool success = context.RetryBackoffPolicy.Execute((ctx) => redisDB.HashSet(setName, item, "_"), CreatePollyContext());
+                    added = success;
                     // Every write renews the expiry, so the whole set expires TimeoutSpan after
                     // its last change, not after its creation.
                     RefreshSet();
