@@ -246,7 +246,18 @@ namespace IntegrationsUtil
                 // A virtual call from the base constructor runs the derived override before any
                 // derived constructor body. The fields above must therefore be assigned before
                 // this call.
-                AcquireLock();
+                try
+                {
+                    AcquireLock();
+                }
+                catch
+                {
+                    // No object reaches the caller, so a persistent lock removed before the failure
+                    // is put back here; the failure, not an error of that restore, is rethrown.
+                    m_throwImmediate = false;
+                    ReleaseLock();
+                    throw;
+                }
             }
 
             /// <summary>

@@ -41,7 +41,12 @@ namespace IntegrationsUtil
                     // DateTime.MinValue.
                     if (!string.IsNullOrEmpty(m_configFileLocation) && File.GetLastWriteTime(m_configFileLocation) > lastTimeRead)
                     {
-                        m_configData = DeserializeFromXML();
+                        // Under the same lock as the change handler, so a stale read never
+                        // overwrites the configuration it has just reloaded.
+                        lock (m_lock)
+                        {
+                            m_configData = DeserializeFromXML();
+                        }
                     }
                 }
                 return m_configData;
@@ -77,14 +82,18 @@ namespace IntegrationsUtil
 
         public void Dispose()
         {
-            if (m_Watcher != null)
+            // Under the lock, so a change handler never restarts a watcher disposed meanwhile.
+            lock (m_lock)
             {
-                m_Watcher.EnableRaisingEvents = false;
-                m_Watcher.Dispose();
-            }
-            m_Watcher = null;
+                if (m_Watcher != null)
+                {
+                    m_Watcher.EnableRaisingEvents = false;
+                    m_Watcher.Dispose();
+                }
+                m_Watcher = null;
 
-            m_configData = default;
+                m_configData = default;
+            }
         }
 
         private void OnConfigFileChanged(object sender, FileSystemEventArgs e)
@@ -108,8 +117,11 @@ namespace IntegrationsUtil
             }
             finally
             {
-                // continue watching
-                m_Watcher.EnableRaisingEvents = true;
+                // continue watching, unless Dispose ran while the handler slept or reloaded
+                lock (m_lock)
+                {
+                    if (m_Watcher != null) m_Watcher.EnableRaisingEvents = true;
+                }
             }
         }
 

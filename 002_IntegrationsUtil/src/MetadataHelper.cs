@@ -292,9 +292,8 @@ namespace IntegrationsUtil
                 {
                     System.Collections.Generic.IEnumerable<object> ie = val as System.Collections.Generic.IEnumerable<object>;
                     var first_elem = ie.FirstOrDefault();
-                    // A list whose first item is already a DateTime is passed on without
-                    // conversion to TimeOfDay.
-                    if (first_elem != null && !(first_elem is DateTime))
+                    // A list whose first item is already a TimeOfDay is passed on as it is.
+                    if (first_elem != null && !(first_elem is TimeOfDay))
                     {
                         var vals = new System.Collections.Generic.List<TimeOfDay>();
                         foreach (var v in ie)

@@ -90,6 +90,10 @@ namespace IntegrationsUtil.Tests
             Assert.Equal(new uint[] { 1, 3 }, Stored("Numbers"));
             Assert.Equal(new[] { new TimeOfDay(8, 30, 0), new TimeOfDay(17, 45, 10) }, Stored("Times"));
             Assert.Equal("first, second", Stored("Summary"));
+
+            // Date-time values of a time field keep their time of day.
+            Set(new Dictionary<string, object> { ["Times"] = new List<object> { new DateTime(2024, 5, 1, 9, 15, 0) } });
+            Assert.Equal(new[] { new TimeOfDay(9, 15, 0) }, Stored("Times"));
         }
 
         [Fact]
