@@ -66,12 +66,18 @@ namespace IntegrationsUtil
                     {
                         //needs to be created
                         FolderInfo containingFolder = RecursiveBuildPath(EntryPath.GetFolderPath(normalizedPath), session);
-                        // With AutoRename a name clash does not throw. The entry is then fetched
-                        // by its path rather than taken from Create's result.
-                        Folder.Create(containingFolder, EntryPath.GetEntryName(normalizedPath), EntryNameOption.AutoRename, session);
-                        // The parent is only needed to create the child, so it is released right
-                        // away.
-                        containingFolder.Dispose();
+                        try
+                        {
+                            // With AutoRename a name clash does not throw. The entry is then fetched
+                            // by its path rather than taken from Create's result.
+                            Folder.Create(containingFolder, EntryPath.GetEntryName(normalizedPath), EntryNameOption.AutoRename, session);
+                        }
+                        finally
+                        {
+                            // The parent is only needed to create the child, so it is released
+                            // right away, also when Create throws.
+                            containingFolder.Dispose();
+                        }
                         entryInfo = Entry.GetEntryInfo(normalizedPath, session);
                     }
                     //lock released

@@ -40,13 +40,16 @@ namespace IntegrationsUtil
         {
             get
             {
-                // Lazy creation takes no lock, so two threads can each build an instance, and the
-                // last one stored wins.
-                if (s_instance == null)
+                // Created once under s_locker, so every caller gets and configures the same
+                // instance.
+                lock (s_locker)
                 {
-                    var loggerProvider = new NLogLoggerProvider();
-                    var logger = loggerProvider.CreateLogger(typeof(NLogLogger).FullName);
-                    s_instance = new NLogLogger(logger);
+                    if (s_instance == null)
+                    {
+                        var loggerProvider = new NLogLoggerProvider();
+                        var logger = loggerProvider.CreateLogger(typeof(NLogLogger).FullName);
+                        s_instance = new NLogLogger(logger);
+                    }
                 }
                 return s_instance;
             }

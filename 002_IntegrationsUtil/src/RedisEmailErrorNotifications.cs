@@ -265,7 +265,7 @@ namespace IntegrationsUtil
                     }
                     message.IsBodyHtml = true; ;
                     message.Subject = Subject;
-                    message.SubjectEncoding = System.Text.Encoding.UTF7;
+                    message.SubjectEncoding = System.Text.Encoding.UTF8;
                     message.Body = msgBody.ToString();
                     try
                     {

@@ -31,9 +31,10 @@ namespace IntegrationsUtil
                     {
                         using (Lock.GetWriterLock(m_lock))
                         {
-                            // Returns right after write without checking read again; callers must
-                            // make write produce the data itself.
-                            write();
+                            // Reads again first, since another thread may have written after the
+                            // read above; returns right after write without checking read again, so
+                            // callers must make write produce the data itself.
+                            if (!read()) write();
                             return;
                         }
                     }
