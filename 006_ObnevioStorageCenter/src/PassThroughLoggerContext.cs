@@ -12,6 +12,7 @@ namespace Obnevio.StorageCenter
         private readonly StringBuilder stringBuilder;
         private readonly List<Exception> exceptions;
         private LogLevel minlogLevel;
+        private LogLevel highestLogLevel;
 
 
         /// <inheritdoc />
@@ -108,9 +109,9 @@ namespace Obnevio.StorageCenter
 
         private void AdjustLogLevel(LogLevel level)
         {
-            if (level > this.minlogLevel)
+            if (level > this.highestLogLevel)
             {
-                minlogLevel = level;
+                highestLogLevel = level;
             }
         }
     }

@@ -59,7 +59,8 @@ namespace StorageCenter.Tests
             logger.Info(" info ");
             logger.Warn(ex, "warn");
             logger.Error(ex);
-            Assert.Equal("info" + Environment.NewLine + "warn" + Environment.NewLine, builder.ToString());
+            logger.Info("after");
+            Assert.Equal("info" + Environment.NewLine + "warn" + Environment.NewLine + "after" + Environment.NewLine, builder.ToString());
             Assert.Equal(new[] { ex, ex }, exceptions);
         }
 
