@@ -14,7 +14,7 @@ namespace Obnevio.StorageCenter
         public List<IPersistentStorageFactory> PersistentStorageFactoryList { get; set; }
 
         /// <summary>
-        /// The default distributed lock factory is a no op factory. <br />
+        /// May be left null: the hub then has no distributed lock factory. <br />
         /// Distributed locking has been removed, but this parameter is here for  backwards compatability. 
         /// </summary>
         public List<IDistributedLockProviderFactory> DistributedLockProviderFactoryList { get; set; }

@@ -23,7 +23,7 @@ namespace Obnevio.StorageCenter
             this.ScopedCacheFactory = parameter.ScopedCacheFactory;
             this.persistentStorageFactoryDict = parameter.PersistentStorageFactoryList.ToDictionary(x => x.StorageTech, x => x);
             this.readonlyCacheFactoryDict = parameter.ReadonlyCacheFactoryList.ToDictionary(x => x.StorageTech, x => x);
-            this.distributedLockFactoryDict = parameter.DistributedLockProviderFactoryList.ToDictionary(x => x.StorageTech, x => x);
+            this.distributedLockFactoryDict = (parameter.DistributedLockProviderFactoryList ?? new List<IDistributedLockProviderFactory>()).ToDictionary(x => x.StorageTech, x => x);
         }
 
         public IPersistentStorageFactory GetPersistentStorageFactory(StorageTech tech)

@@ -57,6 +57,10 @@ namespace StorageCenter.Tests
             Assert.Throws<ArgumentException>(() => center.GetReadonlyCache(StorageTech.Dynamo, false));
             Assert.Throws<ArgumentException>(() => center.GetDistributedLockProvider(StorageTech.Dynamo));
             Assert.Throws<InvalidOperationException>(() => Hub(scoped: false).CreateStorageCenter().GetScopedCache());
+
+            // The deprecated lock factory list may be left out.
+            var noLocks = new StorageHub(new StorageCenterParameter { PersistentStorageFactoryList = new List<IPersistentStorageFactory> { new MemoryPersistentStorageFactory() }, ReadonlyCacheFactoryList = new List<IReadonlyCacheFactory>() });
+            Assert.IsType<MemoryStorage>(noLocks.CreateStorageCenter().GetPersistentStorage(StorageTech.Memory));
         }
 
         [Theory, InlineData(StorageTech.Memory), InlineData(StorageTech.Redis)]
