@@ -129,11 +129,11 @@ namespace Obnevio.StorageCenter
 
         public void AddCellToPersistList(IStorageCell storageCell)
         {
-            // The check and the insert are two steps, so two threads adding the first cell of a
-            // tech at once can each create a set and one set replaces the other.
+            // TryAdd keeps a set that another thread added first, so two threads adding the first
+            // cell of a tech at once both add to the same set.
             if (!autoPersistDictionary.ContainsKey(storageCell.StorageTech))
             {
-                autoPersistDictionary[storageCell.StorageTech] = new ConcurrentSet<IStorageCell>();
+                autoPersistDictionary.TryAdd(storageCell.StorageTech, new ConcurrentSet<IStorageCell>());
             }
 
             var added = autoPersistDictionary[storageCell.StorageTech].Add(storageCell);
@@ -155,7 +155,7 @@ namespace Obnevio.StorageCenter
         {
             if (!autoPersistDictionary.ContainsKey(storageCell.StorageTech))
             {
-                autoPersistDictionary[storageCell.StorageTech] = new ConcurrentSet<IStorageCell>();
+                autoPersistDictionary.TryAdd(storageCell.StorageTech, new ConcurrentSet<IStorageCell>());
             }
 
             var removed = autoPersistDictionary[storageCell.StorageTech].Remove(storageCell);
