@@ -184,7 +184,9 @@ namespace Obnevio.StorageCenter
                 option.SessionID = context.SessionID;
             }
 
-            foreach (var kvp in autoPersistDictionary)
+            // The cells queued now; cells added during the loop stay queued for the next call.
+            var queued = autoPersistDictionary.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToList());
+            foreach (var kvp in queued)
             {
                 var tech = kvp.Key;
                 var autoPersistList = kvp.Value;
@@ -193,9 +195,8 @@ namespace Obnevio.StorageCenter
                 this.persistentStorageDict[tech].PersistItems(autoPersistList, option);
             }
 
-            // Cleared only after every tech has been saved, so a failure keeps all queued cells;
-            // cells added during the loop are cleared without being saved.
-            autoPersistDictionary.Clear();
+            // Removed only after every tech has been saved, so a failure keeps all queued cells.
+            foreach (var kvp in queued) { autoPersistDictionary[kvp.Key].ExceptWith(kvp.Value); }
         }
 
         /// <summary>
@@ -213,14 +214,15 @@ namespace Obnevio.StorageCenter
                 option.SessionID = context.SessionID;
             }
 
-            foreach (var kvp in autoPersistDictionary)
+            var queued = autoPersistDictionary.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToList());
+            foreach (var kvp in queued)
             {
                 var tech = kvp.Key;
                 var autoPersistList = kvp.Value;
                 await this.persistentStorageDict[tech].PersistItemsAsync(autoPersistList, option);
             }
 
-            autoPersistDictionary.Clear();
+            foreach (var kvp in queued) { autoPersistDictionary[kvp.Key].ExceptWith(kvp.Value); }
         }
 
         public const string PollyLoggerKey = "logger";

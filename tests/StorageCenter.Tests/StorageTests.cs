@@ -17,6 +17,21 @@ namespace StorageCenter.Tests
         public string Text { get; set; }
     }
 
+    // A memory cell whose save queues another cell, as another thread may do meanwhile.
+    class QueueingCell : IStorageCell
+    {
+        readonly Action onPersist;
+        public QueueingCell(Action onPersist) => this.onPersist = onPersist;
+        public string Key => "queueing";
+        public StorageTech StorageTech => StorageTech.Memory;
+        public bool Persist(PersistentStorageOptions writeOptions) { onPersist(); return true; }
+        public Task<bool> PersistAsync(PersistentStorageOptions writeOptions) => Task.FromResult(Persist(writeOptions));
+        public bool Read() => true;
+        public Task<bool> ReadAsync() => Task.FromResult(true);
+        public void ResetCellStatus(CellRefreshPackage refreshPackage) { }
+        public CellRefreshPackage CreatePersistPackage(PersistentStorageOptions options) => null;
+    }
+
     public class StorageTests
     {
         // Redis at 127.0.0.1:6379 unless STORAGE_REDIS names another server (tests/run starts one).
@@ -129,6 +144,14 @@ namespace StorageCenter.Tests
             center.RemoveCellFromPersistList(b);
             center.PersistAllAddedCells(Opts);
             Assert.Equal("2", Fresh(hub, tech).Get<string>(pk, "b"));
+
+            // A cell queued while the center saves stays queued for the next save.
+            var c = storage.GetPersistedItem<string>(pk, "c", Opts);
+            c.Value = "5";
+            center.AddCellToPersistList(new QueueingCell(() => center.AddCellToPersistList(c)));
+            center.PersistAllAddedCells(Opts);
+            await center.PersistAllAddedCellsAsync(Opts);
+            Assert.Equal("5", Fresh(hub, tech).Get<string>(pk, "c"));
         }
 
         [Fact]
