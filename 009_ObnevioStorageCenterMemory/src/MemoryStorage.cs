@@ -353,10 +353,9 @@ namespace Obnevio.StorageCenter.Memory
 
                     if (value != null) { context.Logger.Warn($"Memory storage retrieved item {safeKey} but with Type {value.GetType()} failed to match Type {typeof(IDictionary<string, T>)}.\r\n"); }
 
-                    // Two concurrent first calls can each store a new dictionary, and the later
-                    // one replaces the earlier.
-                    var cachedResult = new MemoryStorageDictionary<T>();
-                    dictStorage[key] = cachedResult;
+                    // Two concurrent first calls get the same dictionary; only a missing or null
+                    // entry is replaced.
+                    var cachedResult = (IDictionary<string, T>)dictStorage.AddOrUpdate(key, new MemoryStorageDictionary<T>(), (k, stored) => stored ?? new MemoryStorageDictionary<T>());
                     context.Logger.Info($"Created a new dictionary with key {safeKey} and save into memory storage.\r\n");
 
                     return cachedResult;
@@ -414,8 +413,8 @@ namespace Obnevio.StorageCenter.Memory
                         return result;
                     }
 
-                    var cachedResult = new MemoryStorageSet();
-                    setStorage[key] = cachedResult;
+                    // A set that a concurrent first call stored is kept and returned.
+                    var cachedResult = setStorage.GetOrAdd(key, new MemoryStorageSet());
                     context.Logger.Info($"Created a new set with {safeKey} into memory storage.\r\n");
 
                     return cachedResult;

@@ -243,6 +243,29 @@ namespace StorageCenter.Tests
             Assert.Equal(new[] { "m" }, fresh.GetPersistedSet(sk, Opts).ToArray());
         }
 
+        [Fact]
+        public void MemoryDictionaryAndSetAskedForAtOnceAreOneInstance()
+        {
+            var storage = Hub().CreateStorageCenter().GetPersistentStorage(StorageTech.Memory, false);
+            for (int i = 0; i < 1000; i++)
+            {
+                string key = Key("race");
+                var start = new Barrier(2);
+                var got = new object[4];
+                var threads = Enumerable.Range(0, 2).Select(t => new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    got[t] = storage.GetPersistedDictionary<int>(key, Opts);
+                    start.SignalAndWait();
+                    got[t + 2] = storage.GetPersistedSet(key, Opts);
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Assert.Same(got[0], got[1]);
+                Assert.Same(got[2], got[3]);
+            }
+        }
+
         [Theory, InlineData(StorageTech.Memory), InlineData(StorageTech.Redis)]
         public async Task ReadonlyCacheCreatesOnceThenServesTheStoredValue(StorageTech tech)
         {
