@@ -125,10 +125,9 @@ namespace Obnevio.StorageCenter.Memory
 
                     if (table == null)
                     {
-                        // TryAdd and the indexer read back whichever table won a concurrent race,
-                        // so both callers write into the same table.
-                        objectStorage.TryAdd(primaryKey, new ConcurrentDictionary<string, object>());
-                        table = objectStorage[primaryKey];
+                        // GetOrAdd returns whichever table won a concurrent race, so both callers
+                        // write into the same table.
+                        table = objectStorage.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>());
                         context.Logger.Info($"Memory storage created a table by {safePK}.\r\n");
                     }
 
@@ -177,8 +176,7 @@ namespace Obnevio.StorageCenter.Memory
 
                     if (table == null)
                     {
-                        objectStorage.TryAdd(primaryKey, new ConcurrentDictionary<string, object>());
-                        table = objectStorage[primaryKey];
+                        table = objectStorage.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>());
                         context.Logger.Info($"Memory storage created a table by {safePK}.\r\n");
                     }
 
@@ -677,11 +675,10 @@ namespace Obnevio.StorageCenter.Memory
         {
             using (new PerformanceLogger(true, base.GetCurrentMethodName(), context, StorageTech.Memory))
             {
-                // Creates the table if needed; TryAdd leaves an existing table untouched.
-                this.objectStorage.TryAdd(primaryKey, new ConcurrentDictionary<string, object>());
+                // Creates the table if needed; GetOrAdd leaves an existing table untouched.
                 // The counter lives in the item storage, so any non-int value already under this
                 // key makes the cast throw.
-                return (int)this.objectStorage[primaryKey].AddOrUpdate(secondaryKey, 1, (key, oldInt) => (int)oldInt < 99999 ? (int)oldInt + 1 : 0);
+                return (int)this.objectStorage.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>()).AddOrUpdate(secondaryKey, 1, (key, oldInt) => (int)oldInt < 99999 ? (int)oldInt + 1 : 0);
             }
         }
         public Task<int> GetNextIntAsync(string primaryKey, string secondaryKey, PersistentStorageOptions options) { return Task.FromResult(this.GetNextInt(primaryKey, secondaryKey, options)); }

@@ -41,11 +41,9 @@ namespace Obnevio.StorageCenter.Memory
             {
                 if (!sourceDict.TryGetValue(primaryKey, out var result))
                 {
-                    sourceDict.TryAdd(primaryKey, new ConcurrentDictionary<string, object>());
-                    // Read back from the dictionary rather than using the new table, because
-                    // TryAdd returns false when another thread added the key first and that
-                    // thread's table is the one that must receive the write.
-                    result = sourceDict[primaryKey];
+                    // GetOrAdd returns the table another thread added first, which is the one
+                    // that must receive the write.
+                    result = sourceDict.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>());
                 }
                 // The indexer adds the value or overwrites it, so a repeated Persist replaces the
                 // earlier value under the secondary key.
