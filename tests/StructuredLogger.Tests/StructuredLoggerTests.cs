@@ -146,6 +146,8 @@ public class StructuredLoggerTests : IDisposable
         Assert.Equal(("p", bare.Timestamp), (ev.Operation.ParentId, ev.Operation.StartTime));
         Assert.Null(ev.Customer);
         Assert.Null(ev.Correlations);
+        CorrelationData correlation = ev.WithCorrelationIdHeader(new[] { "c1;;src" }).Correlations.Single();
+        Assert.Equal(("c1", (string)null, "src"), (correlation.Id, correlation.Type, correlation.Source));
         Assert.Same(request, request.SetRequestHeaders(null));
         Assert.True(ev.WithOperationTypeHeader("copy;true").Operation.IsUserWaiting);
     }

@@ -44,24 +44,23 @@ namespace Obnevio.StructuredLogger.DataModels
 
             foreach (string header in headers)
             {
-                // Each header has the form "id;type;source", with missing parts left null. Empty
-                // segments are dropped, so "a;;b" gives Id "a" and Type "b", which shifts fields
-                // to the left.
-                string[] headerParts = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                // Each header has the form "id;type;source", with missing or empty parts left null,
+                // so "a;;b" gives Id "a" and Source "b".
+                string[] headerParts = header.Split(new char[] { ';' });
 
                 // A header made only of separators still adds a correlation, with all fields null.
                 CorrelationData correlation = new CorrelationData();
-                if (headerParts.Length >= 1)
+                if (headerParts.Length >= 1 && headerParts[0].Length > 0)
                 {
                     correlation.Id = headerParts[0];
                 }
 
-                if (headerParts.Length >= 2)
+                if (headerParts.Length >= 2 && headerParts[1].Length > 0)
                 {
                     correlation.Type = headerParts[1];
                 }
 
-                if (headerParts.Length >= 3)
+                if (headerParts.Length >= 3 && headerParts[2].Length > 0)
                 {
                     correlation.Source = headerParts[2];
                 }
