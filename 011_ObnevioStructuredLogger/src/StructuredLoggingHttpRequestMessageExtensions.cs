@@ -1,5 +1,6 @@
 using Obnevio.StructuredLogger.DataModels;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 
@@ -216,7 +217,7 @@ namespace Obnevio.StructuredLogger
             string value = parentEvent.Operation != null ?
                  (parentEvent.Operation.TimeOut == null ?
                  parentEvent.Operation.StartTime.ToString("o") :
-                 $"{parentEvent.Operation.StartTime.ToString("o")};{parentEvent.Operation.TimeOut.Value.TotalMilliseconds}") :
+                 $"{parentEvent.Operation.StartTime.ToString("o")};{parentEvent.Operation.TimeOut.Value.TotalMilliseconds.ToString(CultureInfo.InvariantCulture)}") :
                 parentEvent.Timestamp.ToString("o");
 
 

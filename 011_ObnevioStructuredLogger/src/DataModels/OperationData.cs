@@ -163,10 +163,9 @@ namespace Obnevio.StructuredLogger.DataModels
                 operationData.StartTime = timestampResult;
                 if (headers.Length >= 2)
                 {
-                    // This uses the current culture, so a timeout written with a different decimal
-                    // separator may not parse. An invalid timeout is skipped, while the start time
-                    // is still kept.
-                    if (double.TryParse(headers[1], out double timeOutResult))
+                    // The timeout is read in the invariant culture it is written in. An invalid
+                    // timeout is skipped, while the start time is still kept.
+                    if (double.TryParse(headers[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double timeOutResult))
                     {
                         operationData.TimeOut = TimeSpan.FromMilliseconds(timeOutResult);
                     }
