@@ -358,11 +358,11 @@ namespace Obnevio.StructuredLogger
                     Method = callerMethod
                 };
 
-                // Target can still be collected after IsAlive returns true, and GetType on a null
-                // target would then throw.
-                if (structuredEvent.NonEventData.OriginatingClass != null && structuredEvent.NonEventData.OriginatingClass.IsAlive)
+                // Target is read once, so a caller collected meanwhile gives null and no type.
+                object target = structuredEvent.NonEventData.OriginatingClass?.Target;
+                if (target != null)
                 {
-                    structuredEvent.Caller.Type = structuredEvent.NonEventData.OriginatingClass.Target.GetType().AssemblyQualifiedName;
+                    structuredEvent.Caller.Type = target.GetType().AssemblyQualifiedName;
                 }
             }
 
