@@ -222,7 +222,7 @@ namespace Obnevio.StructuredLogger
         /// </summary>
         public static StructuredEvent WithBaseUri(this StructuredEvent structuredEvent, Uri? baseUri)
         {
-            if (baseUri != null)
+            if (baseUri != null && baseUri.IsAbsoluteUri)
             {
                 structuredEvent.Http = structuredEvent.Http ?? new HttpData();
                 structuredEvent.Http.Host = baseUri.Authority;
