@@ -17,7 +17,7 @@ namespace MireVex
             string aspnetExtName = session["CustomActionData"];
             session.Log(string.Format("{0}:{1}", "ASPNET Extension Name", aspnetExtName));
             EnableASPNETExtensionEx(aspnetExtName, session);
-            session.Log(string.Format("Finished EnableASPNETExtension"));
+            session.Log("Finished EnableASPNETExtension");
             return ActionResult.Success;
         }
 
@@ -78,31 +78,31 @@ namespace MireVex
 
         private static List<IisWebSite> getIISWebSiteList()
         {
-            var siteLists = new List<IisWebSite>();
+            var siteList = new List<IisWebSite>();
 
             using (ServerManager iisManager = new ServerManager())
             {
                 foreach (var site in iisManager.Sites)
                 {
-                    var i = new IisWebSite();
-                    i.Id = site.Id.ToString();
-                    i.Name = site.Name;
+                    var webSite = new IisWebSite();
+                    webSite.Id = site.Id.ToString();
+                    webSite.Name = site.Name;
                     if (site.Bindings.Count > 0)
                     {
                         // note site.Bindings has 1:n relation pattern
 
-                        var arr = site.Bindings[0].BindingInformation.Split(":".ToCharArray());
-                        if (arr.Length >= 3)
+                        var bindingParts = site.Bindings[0].BindingInformation.Split(":".ToCharArray());
+                        if (bindingParts.Length >= 3)
                         {
                             // BindingInformation has the form "IP:port:host", so index 1 is the
                             // port; a binding with fewer than three parts leaves PortNumber null.
-                            i.PortNumber = arr[1];
+                            webSite.PortNumber = bindingParts[1];
                         }
                     }
-                    siteLists.Add(i);
+                    siteList.Add(webSite);
                 }
             }
-            return siteLists;
+            return siteList;
         }
 
         private static string GetWebSiteDescription()
@@ -110,32 +110,32 @@ namespace MireVex
             string defaultWebSiteDescription = "Default Web Site";
             try
             {
-                var iisSiteLists = getIISWebSiteList();
+                var iisSiteList = getIISWebSiteList();
                 // use "Default Web Site" as priority
-                foreach (var e in iisSiteLists)
+                foreach (var webSite in iisSiteList)
                 {
                     // Site ID 1 is the site IIS creates at install, so it is matched by ID rather
                     // than by name, which a user may have changed.
-                    if (e.Id.Trim() == "1")
+                    if (webSite.Id.Trim() == "1")
                     {
-                        return e.Name;
+                        return webSite.Name;
                     }
                 }
                 // use port number 80 as next priority
-                foreach (var e in iisSiteLists)
+                foreach (var webSite in iisSiteList)
                 {
                     // PortNumber is null for sites without a parsable binding, hence the null
                     // check before Trim.
-                    if (e.PortNumber != null && e.PortNumber.Trim() == "80")
+                    if (webSite.PortNumber != null && webSite.PortNumber.Trim() == "80")
                     {
-                        return e.Name;
+                        return webSite.Name;
                     }
                 }
                 // The list follows the order of iisManager.Sites; with no sites at all, "Default
                 // Web Site" is returned.
-                if (iisSiteLists.Count >= 1)
+                if (iisSiteList.Count >= 1)
                 {
-                    defaultWebSiteDescription = iisSiteLists[0].Name;
+                    defaultWebSiteDescription = iisSiteList[0].Name;
                 }
             }
             catch (Exception)
