@@ -34,7 +34,7 @@ namespace LaserAppListener.Tests
     public static class Service
     {
         public const string Server = "localhost", Repository = "LaserApp", CloudRepository = "cloudrepo";
-        public static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../005_LaserAppListener"));
+        public static readonly string Project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../LaserAppListener"));
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "laserapp-tests-" + Guid.NewGuid().ToString("N"));
         public static string App => Path.Combine(Root, "app");
         public static string ConfigFile => Path.Combine(App, "Config", "Config.xml");
