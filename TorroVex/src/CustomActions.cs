@@ -18,7 +18,7 @@ namespace TorroVex
                         
             EnableASPNETExtensionEx(ASPNETExtensionName, session);
 
-            session.Log(String.Format("Finished EnableASPNETExtension"));
+            session.Log("Finished EnableASPNETExtension");
             return ActionResult.Success;
         }
 
@@ -83,10 +83,9 @@ namespace TorroVex
                     webSite.Name = site.Name;
                     if (site.Bindings.Count > 0)
                     {
-                        Microsoft.Web.Administration.Binding binding = null;
                         // Only the first binding is inspected, so a site listening on port 80
                         // through a later binding is not found by the port check.
-                        binding = site.Bindings[0];
+                        Microsoft.Web.Administration.Binding binding = site.Bindings[0];
                         // Binding information has the form "address:port:host", e.g. "*:80:"
                         // splits into three parts and gives port "80"; bindings with fewer parts
                         // leave PortNumber null.
@@ -135,7 +134,7 @@ namespace TorroVex
                     return webSiteList[0].Name;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return "Default Web Site";
