@@ -101,8 +101,8 @@ namespace Obnevio.StorageCenter
             {
                 message = message + " " + m_message;
             }
-            string v = (nanoSeconds / 1000000).ToString("0.##");
-            storageContext.Logger.Debug($"{message} ({v}ms)");
+            string elapsedMilliseconds = (nanoSeconds / 1000000).ToString("0.##");
+            storageContext.Logger.Debug($"{message} ({elapsedMilliseconds}ms)");
             if (m_tracePerformance)
             {
                 perfEvent.message = m_message;

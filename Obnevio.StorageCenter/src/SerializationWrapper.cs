@@ -27,18 +27,14 @@ namespace Obnevio.StorageCenter
         /// </summary>
         public static DataType Deserialize<DataType>(byte[] data)
         {
-            DataType returnType;
-
             if (data == null || data.Length == 0)
             {
-                returnType = default;
-                return returnType;
+                return default;
             }
             using (MemoryStream memStream = new MemoryStream(data))
             {
-                returnType = SerializationWrapper.Deserialize<DataType>(memStream);
+                return SerializationWrapper.Deserialize<DataType>(memStream);
             }
-            return returnType;
         }
 
         /// <summary>
@@ -57,9 +53,9 @@ namespace Obnevio.StorageCenter
             // would make .net type load call under the hood, and we need to feed in all the security info prior to 
             // deserialization, so that the appropriate security checks could be enforced.
             Type storingType = typeof(DataType);
-            if (!binderDict.TryGetValue(storingType.AssemblyQualifiedName, out var setter))
+            if (!binderDict.TryGetValue(storingType.AssemblyQualifiedName, out var binder))
             {
-                setter = new ValidSerializationBinder();
+                binder = new ValidSerializationBinder();
                 var queue = new Queue<Type>();
                 queue.Enqueue(storingType);
                 var visitedSet = new HashSet<string>();
@@ -68,21 +64,21 @@ namespace Obnevio.StorageCenter
                     var currentType = queue.Dequeue();
                     if (!visitedSet.Contains(currentType.AssemblyQualifiedName))
                     {
-                        setter.IterativelyFindAssemblies(currentType.Assembly);
+                        binder.IterativelyFindAssemblies(currentType.Assembly);
                         if (currentType.GenericTypeArguments != null)
                         {
-                            foreach (var tp in currentType.GenericTypeArguments)
+                            foreach (var typeArgument in currentType.GenericTypeArguments)
                             {
-                                queue.Enqueue(tp);
+                                queue.Enqueue(typeArgument);
                             }
                         }
                         visitedSet.Add(currentType.AssemblyQualifiedName);
                     }
                 }
-                binderDict[storingType.AssemblyQualifiedName] = setter;
+                binderDict[storingType.AssemblyQualifiedName] = binder;
             }
 
-            formatter.Binder = setter;
+            formatter.Binder = binder;
             return (DataType)formatter.Deserialize(memStream);
         }
     }

@@ -18,7 +18,7 @@ namespace Obnevio.StorageCenter
         private readonly Dictionary<StorageTech, IReadonlyCache> readonlyCacheDict;
         private readonly Dictionary<StorageTech, IPersistentStorage> persistentStorageWithoutScopedCacheDict;
         private readonly Dictionary<StorageTech, IReadonlyCache> readonlyCacheWithoutScopedCacheDict;
-        private readonly Dictionary<StorageTech, IDistributedLockProvider> distributedLockProdiverDict;
+        private readonly Dictionary<StorageTech, IDistributedLockProvider> distributedLockProviderDict;
         private readonly IScopedCache scopedCache;
         private readonly IStorageHub storageHub;
         private readonly IStorageContext context;
@@ -56,12 +56,12 @@ namespace Obnevio.StorageCenter
             this.persistentStorageWithoutScopedCacheDict = storageHub.GetPersistentStorageFactories().ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Create(this.context, null));
             this.readonlyCacheWithoutScopedCacheDict = storageHub.GetReadonlyCacheFactories().ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Create(this.context, null));
 
-            this.distributedLockProdiverDict = storageHub.GetDistributedLockProviderFactories().ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Create(this.context));
+            this.distributedLockProviderDict = storageHub.GetDistributedLockProviderFactories().ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Create(this.context));
         }
 
         public IDistributedLockProvider GetDistributedLockProvider(StorageTech storageTech)
         {
-            if (this.distributedLockProdiverDict.TryGetValue(storageTech, out var provider))
+            if (this.distributedLockProviderDict.TryGetValue(storageTech, out var provider))
             {
                 return provider;
             }

@@ -20,8 +20,8 @@ namespace Obnevio.StorageCenter
 
         static ValidSerializationBinder()
         {
-            var executingAssembly = Assembly.Load("mscorlib");
-            mscorlibAssemblyName = executingAssembly.FullName;
+            var mscorlibAssembly = Assembly.Load("mscorlib");
+            mscorlibAssemblyName = mscorlibAssembly.FullName;
 
             var coreAssembly = Assembly.Load("System.Core");
             systemCoreAssemblyName = coreAssembly.FullName;
