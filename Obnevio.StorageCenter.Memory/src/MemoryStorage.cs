@@ -378,9 +378,6 @@ namespace Obnevio.StorageCenter.Memory
             {
                 try
                 {
-                    string safePK = StringUtil.SafeItemKey(primaryKey);
-                    string safeSK = StringUtil.SafeItemKey(secondaryKey);
-
                     return new MemoryStorageCell<T>(primaryKey, secondaryKey, objectStorage, context);
                 }
                 catch (Exception exc)

@@ -39,15 +39,15 @@ namespace Obnevio.StorageCenter.Memory
         {
             try
             {
-                if (!sourceDict.TryGetValue(primaryKey, out var result))
+                if (!sourceDict.TryGetValue(primaryKey, out var table))
                 {
                     // GetOrAdd returns the table another thread added first, which is the one
                     // that must receive the write.
-                    result = sourceDict.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>());
+                    table = sourceDict.GetOrAdd(primaryKey, new ConcurrentDictionary<string, object>());
                 }
                 // The indexer adds the value or overwrites it, so a repeated Persist replaces the
                 // earlier value under the secondary key.
-                result[secondaryKey] = Value;
+                table[secondaryKey] = Value;
             }
             catch (Exception)
             {
