@@ -47,9 +47,9 @@ namespace Obnevio.StructuredLogger
                 ev.Diagnostics = new DiagnosticsData() { RequestSize = requestMessage.Content.Headers.ContentLength };
             }
 
-            var httpWrapper = ev.ConvertToHttpResponse();
+            var endEvent = ev.ConvertToHttpResponse();
 
-            return new StructuredLoggingCallWrapper(ev, httpWrapper);
+            return new StructuredLoggingCallWrapper(ev, endEvent);
         }
 
         /// <summary>

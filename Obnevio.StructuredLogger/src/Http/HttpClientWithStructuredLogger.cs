@@ -72,12 +72,12 @@ namespace Obnevio.StructuredLogger.Http
         /// </summary>
         private StructuredEvent GetEvent()
         {
-            var ret = parentEvent;
+            var parent = parentEvent;
             if (Options.AutoPop)
             {
                 parentEvent = null;
             }
-            return ret;
+            return parent;
         }
 
         /// <summary>
@@ -98,8 +98,8 @@ namespace Obnevio.StructuredLogger.Http
                 // Runs on every send; with AutoPop the parent is consumed here even if the request
                 // later fails. The wrapper sets the parent's headers (none without a parent) and
                 // emits its end event on disposal, also when the send throws.
-                StructuredEvent ev = Client.GetEvent();
-                using (StructuredLoggingCallWrapper wrapper = request.WrapHttpRequest(ev, Client.BaseAddress))
+                StructuredEvent parentEvent = Client.GetEvent();
+                using (StructuredLoggingCallWrapper wrapper = request.WrapHttpRequest(parentEvent, Client.BaseAddress))
                 {
                     HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
                     wrapper.EndEvent.SetResponseHeaders(response);
