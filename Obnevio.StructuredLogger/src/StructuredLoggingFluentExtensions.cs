@@ -421,11 +421,11 @@ namespace Obnevio.StructuredLogger
         {
             // Null options are stored as null, leaving the decision to whatever reads them. The
             // parameter order differs from the assignment order, so pass arguments by name.
-            var eventData = structuredEvent.NonEventData;
-            eventData.EmitAsMetric = emitMetric;
-            eventData.EmitAsApdex = reportLocalApdex;
-            eventData.EmitAsOverallApdex = reportOverallApdex;
-            eventData.EmitAsTimer = reportTimer;
+            var nonEventData = structuredEvent.NonEventData;
+            nonEventData.EmitAsMetric = emitMetric;
+            nonEventData.EmitAsApdex = reportLocalApdex;
+            nonEventData.EmitAsOverallApdex = reportOverallApdex;
+            nonEventData.EmitAsTimer = reportTimer;
             return structuredEvent;
         }
 

@@ -236,9 +236,9 @@ namespace Obnevio.StructuredLogger.DataModels
                 return null;
             }
 
-            using (var hash = SHA512.Create())
+            using (var sha512 = SHA512.Create())
             {
-                var hashedBytes = hash.ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionKeyActual));
+                var hashedBytes = sha512.ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionKeyActual));
                 // Only the first 32 of the 64 SHA-512 bytes are encoded, which yields a
                 // 44-character Base64 string. The same key always gives the same value, so
                 // sessions can be correlated across logs without revealing the key.
