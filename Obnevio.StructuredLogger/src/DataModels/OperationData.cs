@@ -106,20 +106,20 @@ namespace Obnevio.StructuredLogger.DataModels
             // Splits "parent;root". For example, "a;b" gives ParentId "a" and RootId "b", while
             // "a" alone sets both to "a". A header of only ';' characters returns true but changes
             // nothing.
-            string[] headers = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            if (headers.Length >= 1)
+            string[] headerParts = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            if (headerParts.Length >= 1)
             {
                 if (operationData == null)
                 {
                     operationData = new OperationData();
                 }
 
-                operationData.ParentId = headers[0];
+                operationData.ParentId = headerParts[0];
                 operationData.RootId = operationData.ParentId;
 
-                if (headers.Length >= 2)
+                if (headerParts.Length >= 2)
                 {
-                    operationData.RootId = headers[1];
+                    operationData.RootId = headerParts[1];
                 }
             }
 
@@ -145,12 +145,12 @@ namespace Obnevio.StructuredLogger.DataModels
                 return false;
             }
 
-            string[] headers = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            if (headers.Length >= 1)
+            string[] headerParts = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            if (headerParts.Length >= 1)
             {
                 // The timestamp is read as UTC when it carries no zone. If it fails to parse, the
                 // method returns false and ignores any timeout part.
-                if (!DateTime.TryParse(headers[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime timestampResult))
+                if (!DateTime.TryParse(headerParts[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime timestampResult))
                 {
                     return false;
                 }
@@ -161,11 +161,11 @@ namespace Obnevio.StructuredLogger.DataModels
                 }
 
                 operationData.StartTime = timestampResult;
-                if (headers.Length >= 2)
+                if (headerParts.Length >= 2)
                 {
                     // The timeout is read in the invariant culture it is written in. An invalid
                     // timeout is skipped, while the start time is still kept.
-                    if (double.TryParse(headers[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double timeOutResult))
+                    if (double.TryParse(headerParts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double timeOutResult))
                     {
                         operationData.TimeOut = TimeSpan.FromMilliseconds(timeOutResult);
                     }
@@ -195,19 +195,19 @@ namespace Obnevio.StructuredLogger.DataModels
 
             // Splits "type;isUserWaiting", for example "copy;true". A flag that is not a valid
             // boolean leaves IsUserWaiting unchanged.
-            string[] headers = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            if (headers.Length >= 1)
+            string[] headerParts = header.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            if (headerParts.Length >= 1)
             {
                 if (operationData == null)
                 {
                     operationData = new OperationData();
                 }
 
-                operationData.OperationType = headers[0];
+                operationData.OperationType = headerParts[0];
 
-                if (headers.Length >= 2)
+                if (headerParts.Length >= 2)
                 {
-                    if (bool.TryParse(headers[1], out bool isUserWaitingResult))
+                    if (bool.TryParse(headerParts[1], out bool isUserWaitingResult))
                     {
                         operationData.IsUserWaiting = isUserWaitingResult;
                     }
