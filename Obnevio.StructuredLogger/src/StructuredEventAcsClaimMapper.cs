@@ -10,15 +10,15 @@ namespace Obnevio.StructuredLogger
     public class StructuredEventAcsClaimMapper
     {
 
-        public string CustomerIdClaimType { get; set; } = "http://obnevio.com/identity/claims/catalyst/customerid";
+        public string CustomerIdClaimType { get; set; } = CatalystCustomerIdClaimType;
 
-        public string UserIdClaimType { get; set; } = "http://obnevio.com/identity/claims/catalyst/trusteeid";
+        public string UserIdClaimType { get; set; } = CatalystTrusteeIdClaimType;
 
-        public string GlobalUserIdClaimType { get; set; } = "http://obnevio.com/identity/claims/catalyst/globalid";
+        public string GlobalUserIdClaimType { get; set; } = CatalystGlobalIdClaimType;
 
-        public string SessionKeyClaimType { get; set; } = "http://obnevio.com/identity/claims/sessionkey";
+        public string SessionKeyClaimType { get; set; } = AcsSessionKeyClaimType;
 
-        public string TenantIdClaimType { get; set; } = "http://obnevio.com/identity/claims/spark/tenantid";
+        public string TenantIdClaimType { get; set; } = SparkTenantIdClaimType;
 
 
         public const string CatalystCustomerIdClaimType = "http://obnevio.com/identity/claims/catalyst/customerid";

@@ -102,7 +102,7 @@ namespace Obnevio.StructuredLogger
 
         public static StructuredEvent BeginHttpEvent(this object caller, Uri uri, string verb = "GET", StructuredEventLevel eventLevel = StructuredEventLevel.Debug, StructuredEventActionType eventActionType = StructuredEventActionType.Begin)
         {
-            return caller.BeginEvent("http", eventLevel, eventActionType).WithHttpUrl(uri, verb);
+            return caller.BeginEvent(WellKnownEventNames.Http, eventLevel, eventActionType).WithHttpUrl(uri, verb);
         }
 
         /// <summary>
