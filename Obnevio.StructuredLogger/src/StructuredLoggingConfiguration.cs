@@ -35,7 +35,7 @@ namespace Obnevio.StructuredLogger
         public bool EmitSystemEventOnInitialize { get; set; } = true;
 
         /// <summary>
-        /// Freely mutable key/value store. The code in these files never reads it.
+        /// Freely mutable key/value store. The logger itself never reads it.
         /// </summary>
         public Dictionary<string, object> Properties { get; set; } = new Dictionary<string, object>();
 

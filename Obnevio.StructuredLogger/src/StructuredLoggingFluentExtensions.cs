@@ -347,9 +347,8 @@ namespace Obnevio.StructuredLogger
         public static StructuredEvent WithCaller(this StructuredEvent structuredEvent, bool force = false,
             [CallerMemberName] string? callerMethod = null, [CallerLineNumber] int? callerLine = null, [CallerFilePath] string? filePath = null)
         {
-            // The non-short-circuit "|" gives the same result here as "||". Existing caller data
-            // is kept unless force is true.
-            if (structuredEvent.Caller == null | force)
+            // Existing caller data is kept unless force is true.
+            if (structuredEvent.Caller == null || force)
             {
                 structuredEvent.Caller = new CallerData()
                 {

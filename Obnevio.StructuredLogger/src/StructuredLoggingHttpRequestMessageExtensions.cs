@@ -67,8 +67,7 @@ namespace Obnevio.StructuredLogger
         /// </returns>
         public static StructuredEvent SetResponseHeaders(this StructuredEvent structuredEvent, HttpResponseMessage responseMessage)
         {
-            // Called in static form rather than as an extension; the effect is the same.
-            StructuredLoggingFluentExtensions.WithResponse(structuredEvent, responseMessage.StatusCode);
+            structuredEvent.WithResponse(responseMessage.StatusCode);
             // A length of zero or an unknown length leaves the response size unset.
             if (responseMessage.Content?.Headers.ContentLength > 0)
             {
