@@ -39,7 +39,7 @@ namespace LaserAppListener
             {
                 if (m_liveConfigInstance == null)
                 {
-                    m_liveConfigInstance = new LiveConfig<AppConfigurationData>(Program.GetConfigPath(), "Config.xml", (IFileLogger)NLogLogger.Instance);
+                    m_liveConfigInstance = new LiveConfig<AppConfigurationData>(Program.GetConfigPath(), "Config.xml", NLogLogger.Instance);
                 }
                 return m_liveConfigInstance;
             }// end get
@@ -246,7 +246,7 @@ namespace LaserAppListener
                     TimeSpan cacheExpiration = TimeSpan.FromMinutes(expirationMinutes);
                     // Created once per instance and tagged with the repository, so each repository
                     // reads its own config row.
-                    m_dynamoConfigInstance = new DynamoXmlConfig<AppConfigurationData>(logger: (IFileLogger)Logger, db: new LaserAppDynamo(Program.Configuration["CONFIG_TABLE_NAME"]), tag: m_repository,
+                    m_dynamoConfigInstance = new DynamoXmlConfig<AppConfigurationData>(logger: Logger, db: new LaserAppDynamo(Program.Configuration["CONFIG_TABLE_NAME"]), tag: m_repository,
                         configCacheExpiration: cacheExpiration, localPath: Program.GetConfigPath(), fileName: "Config.xml", configDefaults: Program.Configuration);
                 }
                 return m_dynamoConfigInstance.ConfigData;

@@ -278,7 +278,7 @@ namespace LaserAppListener.Helper
         {
             if (inputString.Contains(".Index."))
             {
-                ((IFileLogger)logger).LogMessageToFile("Warning: the \"Index\" token is not supported, it is replaced with \"All\" for your convinent.", MessageLevel.COMPLETE);
+                logger.LogMessageToFile("Warning: the \"Index\" token is not supported, it is replaced with \"All\" for your convinent.", MessageLevel.COMPLETE);
             }
             return inputString.Replace(".Index.", ".All.");
         }
