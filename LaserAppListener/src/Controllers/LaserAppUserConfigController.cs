@@ -207,8 +207,7 @@ namespace LaserAppListener.Controllers
                     string content = WebAppControlDataGenerator.GetWebAppControlDataText(PostData, FormIdsConfig, RequestUrl);
 
                     var file = System.Text.Encoding.UTF8.GetBytes(content);
-                    var response = File(file, "application/.vnd.las.las+xml", "LFTrustedApp.lasxml");
-                    return response;
+                    return File(file, "application/.vnd.las.las+xml", "LFTrustedApp.lasxml");
                 }
                 else
                 {

@@ -75,9 +75,7 @@ namespace LaserAppListener.Controllers
                 string scheme = Helpers.CloudUriWorkaroundScheme(GetAbsoluteUri(Request));
                 bool isSSLCall = scheme == Uri.UriSchemeHttps;
 
-                var responseMessage = ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(laserAppPost, createdDocumentInfo, isSSLCall);
-
-                return responseMessage;
+                return ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(laserAppPost, createdDocumentInfo, isSSLCall);
             }
             catch (Exception ex)
             {

@@ -64,8 +64,7 @@ namespace LaserAppListener.Controllers
 
                 bool isSSLCall = scheme == Uri.UriSchemeHttps;
                 appMetrics.UpdateCounter(appMetrics.CreateCounterOptions($"{endpointName}-{AppMetrics.SuccessString}", Unit.Calls.ToString()), 1);
-                var responseMessage = ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(laserAppPost, createdDocumentInfo, isSSLCall);
-                return responseMessage;
+                return ResponseMessageBuilder.BuildConfirmationPageHTMLResponse(laserAppPost, createdDocumentInfo, isSSLCall);
             }
             catch (Exception ex)
             {

@@ -122,9 +122,7 @@ namespace LaserAppListener.Helper
 
         public string UpdateSubmissionInfo(string oldContent)
         {
-            var newContent = "";
-
-            newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(this.ContactRecord.ContactName));
+            var newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(this.ContactRecord.ContactName));
             string FirstName = this.RepData.rep_First;
             string LastName = this.RepData.rep_Last;
             if (!String.IsNullOrEmpty(FirstName) && !String.IsNullOrEmpty(LastName))
@@ -141,10 +139,7 @@ namespace LaserAppListener.Helper
         }
         public string HideLockIcon(string oldContent)
         {
-            var newContent = "";
-            newContent = oldContent.Replace("%(ShowLockIcon)", "display: none");
-
-            return newContent;
+            return oldContent.Replace("%(ShowLockIcon)", "display: none");
         }
         public LaserAppAnywherePost(string xmlString, AppConfigurationData config, string repo = null)
         {

@@ -99,8 +99,7 @@ namespace LaserAppListener.Helper
 
         public string UpdateSubmissionInfo(string oldContent)
         {
-            var newContent = "";
-            newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(string.Format("{0} {1}", this.ContactRecord.ClientFirstName, this.ContactRecord.ClientLastName))); // ContactRecord->{ClientFirstName} %26 ContactRecord->{ClientLastName}
+            var newContent = oldContent.Replace("%(Client)", WebUtility.HtmlEncode(string.Format("{0} {1}", this.ContactRecord.ClientFirstName, this.ContactRecord.ClientLastName))); // ContactRecord->{ClientFirstName} %26 ContactRecord->{ClientLastName}
 
             string userFirstName = "";
             string userLastName = "";
@@ -118,10 +117,7 @@ namespace LaserAppListener.Helper
         }
         public string HideLockIcon(string oldContent)
         {
-            var newContent = "";
-            newContent = oldContent.Replace("%(ShowLockIcon)", "display: none");
-
-            return newContent;
+            return oldContent.Replace("%(ShowLockIcon)", "display: none");
         }
         public LaserAppPost(string xmlString, AppConfigurationData config, string repo = null)
         {

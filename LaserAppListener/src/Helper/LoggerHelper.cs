@@ -12,9 +12,8 @@ namespace LaserAppListener.Helper
             NLogLogger log = NLogLogger.Instance;
 
             log.EnableApplicationLogging = appConfigData.Features.EnableApplicationLogging.IsYesTrueOrOne();
-            var nLevel = appConfigData.Features.NotificationLevel;
             NotificationLevel level = NotificationLevel.Error;
-            Enum.TryParse(nLevel, out level);
+            Enum.TryParse(appConfigData.Features.NotificationLevel, out level);
             log.FileNotificationsLevel = level;
         }
     }
