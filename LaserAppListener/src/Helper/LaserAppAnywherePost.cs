@@ -73,14 +73,14 @@ namespace LaserAppListener.Helper
 
         public string AddLinks(string content, List<DocumentIDInfo> createdDocumentInfo)
         {
-            string baseLWA = configData.Path.ObnevioWebAccessURL;   
-            if (string.IsNullOrEmpty(baseLWA) || createdDocumentInfo.Count < 1)
+            string webAccessUrl = configData.Path.ObnevioWebAccessURL;   
+            if (string.IsNullOrEmpty(webAccessUrl) || createdDocumentInfo.Count < 1)
             {
                 content = UpdateFormList(content);
                 return content;
             }
 
-            content = UpdateFormListWithLink(content, baseLWA, repositoryName, createdDocumentInfo);
+            content = UpdateFormListWithLink(content, webAccessUrl, repositoryName, createdDocumentInfo);
             return content;
         }
         public string UpdateFormList(string oldContent)
@@ -94,7 +94,7 @@ namespace LaserAppListener.Helper
             return oldContent.Replace("%(PlaceHolder for forms list)", forms);
         }
 
-        public string UpdateFormListWithLink(string oldContent, string WAbaseURL, string dbName, List<DocumentIDInfo> createdDocumentInfo)
+        public string UpdateFormListWithLink(string oldContent, string webAccessUrl, string dbName, List<DocumentIDInfo> createdDocumentInfo)
         {
             string FORM_LINE_TEMPLATE = "<li style='margin-bottom:3px;'>{3} (version {4}.{5})</br>" +
                 @"<div>- Open:
@@ -105,14 +105,14 @@ namespace LaserAppListener.Helper
             int index = 0;
             if (createdDocumentInfo.Count == 1)
             {
-                forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(Forms[index].name), Forms[index].majv, Forms[index].minv, createdDocumentInfo[index].ParentfolderID);
+                forms += string.Format(FORM_LINE_TEMPLATE, webAccessUrl, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(Forms[index].name), Forms[index].majv, Forms[index].minv, createdDocumentInfo[index].ParentfolderID);
 
             }
             else
             {
                 foreach (FORM form in Forms)
                 {
-                    forms += string.Format(FORM_LINE_TEMPLATE, WAbaseURL, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(form.name), form.majv, form.minv, createdDocumentInfo[index].ParentfolderID);
+                    forms += string.Format(FORM_LINE_TEMPLATE, webAccessUrl, dbName, createdDocumentInfo[index].DocID, WebUtility.HtmlEncode(form.name), form.majv, form.minv, createdDocumentInfo[index].ParentfolderID);
                     index++;
                 }
 
@@ -283,8 +283,8 @@ namespace LaserAppListener.Helper
         }
         private string ReplaceToken(ILogger logger, string inputToken)
         {
-            var obj = ReplaceTokenEx(logger, inputToken, true);
-            return obj == null ? "" : obj.ToString();
+            var replaced = ReplaceTokenEx(logger, inputToken, true);
+            return replaced == null ? "" : replaced.ToString();
         }
 
         public string ReplaceTokens(ILogger logger, string inputString)
@@ -298,13 +298,13 @@ namespace LaserAppListener.Helper
             return ReplaceTokens(logger, inputString);
         }
 
-        private string ReplaceIndexInToken(string documentNameFormatter, int index)
+        private string ReplaceIndexInToken(string inputString, int index)
         {
-            if (documentNameFormatter.Contains(".Index."))
+            if (inputString.Contains(".Index."))
             {
-                documentNameFormatter = documentNameFormatter.Replace(".Index.", "." + index.ToString() + ".");
+                inputString = inputString.Replace(".Index.", "." + index.ToString() + ".");
             }
-            return documentNameFormatter;
+            return inputString;
         }
 
         public object ReplaceTokenGetObject(ILogger logger, string inputString)

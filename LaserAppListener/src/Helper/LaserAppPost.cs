@@ -69,10 +69,10 @@ namespace LaserAppListener.Helper
 
         public string AddLinks(string content, Dictionary<string, int> createdDocumentInfo)
         {
-            string baseLWA = configData.Path.ObnevioWebAccessURL;
-            string docLink = String.Format("<a style='display:inline;' target='_blank' href='{0}/ElectronicFile.aspx?db={1}&id={2}'>Download a copy of the form</a>", baseLWA, repositoryName, createdDocumentInfo["DocumentID"]);
-            string folderLink = String.Format("<a style='display:inline;' target='_blank' href='{0}/index.aspx?db={1}#id={2};view=browse'>Open the Obnevio folder</a>", baseLWA, repositoryName, createdDocumentInfo["FolderID"]);
-            if (String.IsNullOrEmpty(baseLWA))
+            string webAccessUrl = configData.Path.ObnevioWebAccessURL;
+            string docLink = String.Format("<a style='display:inline;' target='_blank' href='{0}/ElectronicFile.aspx?db={1}&id={2}'>Download a copy of the form</a>", webAccessUrl, repositoryName, createdDocumentInfo["DocumentID"]);
+            string folderLink = String.Format("<a style='display:inline;' target='_blank' href='{0}/index.aspx?db={1}#id={2};view=browse'>Open the Obnevio folder</a>", webAccessUrl, repositoryName, createdDocumentInfo["FolderID"]);
+            if (String.IsNullOrEmpty(webAccessUrl))
             {
                 content = content.Replace("%(ShowLinks)", "display:none;");
             }
@@ -253,8 +253,8 @@ namespace LaserAppListener.Helper
 
         private string ReplaceToken(ILogger logger, string inputToken)
         {
-            var obj = ReplaceTokenEx(logger, inputToken, true);
-            return obj == null ? "" : obj.ToString();
+            var replaced = ReplaceTokenEx(logger, inputToken, true);
+            return replaced == null ? "" : replaced.ToString();
         }
 
         public string ReplaceTokens(ILogger logger, string inputString)
