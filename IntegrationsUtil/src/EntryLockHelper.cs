@@ -305,9 +305,9 @@ namespace IntegrationsUtil
                     //Restore the persistent lock that was removed while acquiring the lock.
                     if (m_ownsPLock)
                     {
-                        DocumentInfo persistedLongInfo = m_entryInfo as DocumentInfo;
-                        var pLock = persistedLongInfo.LockPersistently(m_pLockComment, LockExtent.EntryGrouping);
-                        persistedLongInfo.Save();
+                        DocumentInfo docInfo = m_entryInfo as DocumentInfo;
+                        var pLock = docInfo.LockPersistently(m_pLockComment, LockExtent.EntryGrouping);
+                        docInfo.Save();
                     }
                 }
                 catch (Exception e)
