@@ -306,7 +306,7 @@ namespace IntegrationsUtil
                     if (m_ownsPLock)
                     {
                         DocumentInfo docInfo = m_entryInfo as DocumentInfo;
-                        var pLock = docInfo.LockPersistently(m_pLockComment, LockExtent.EntryGrouping);
+                        docInfo.LockPersistently(m_pLockComment, LockExtent.EntryGrouping);
                         docInfo.Save();
                     }
                 }

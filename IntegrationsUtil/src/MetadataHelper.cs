@@ -57,8 +57,7 @@ namespace IntegrationsUtil
                     (entryInfo == null)
                     ? "undefined"
                     : entryInfo.Id.ToString());
-                Exception es = new Exception(errorStr, ex);
-                throw es;
+                throw new Exception(errorStr, ex);
             }
             return true;
         }

@@ -234,7 +234,7 @@ namespace IntegrationsUtil
             {
                 if (m_sess != null)
                 {
-                    FolderInfo folderInfo = Folder.GetFolderInfo(1, m_sess);
+                    Folder.GetFolderInfo(1, m_sess);
                     needToConnect = true;
                 }
             }

@@ -66,13 +66,12 @@ namespace IntegrationsUtil
             if (repoName == null) throw new System.ArgumentNullException("repoName can't be null for RetrieveRedisLock");
             // The lock expires after ten seconds, so longer work must call Extend or another
             // server may take it.
-            var distributedLock = new DistributedLock(
+            return new DistributedLock(
                 storageCenter.GetDistributedLockProvider(StorageTech.Redis), 
                 repoName, 
                 repoName + "_ReadWriteError",
                 new DistributedLockOptions { LockLifeTime = TimeSpan.FromSeconds(10) },
                 maxAttempt: 3);
-            return distributedLock;
         }
     }
 
