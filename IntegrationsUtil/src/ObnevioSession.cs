@@ -229,21 +229,21 @@ namespace IntegrationsUtil
 
         private void EnsureConnected(CloudTicket ticket = null)
         {
-            bool needToConnect = false;
+            bool isConnected = false;
             try
             {
                 if (m_sess != null)
                 {
                     Folder.GetFolderInfo(1, m_sess);
-                    needToConnect = true;
+                    isConnected = true;
                 }
             }
             catch (Exception)
             {
-                needToConnect = false;
+                isConnected = false;
             }
 
-            if (needToConnect == false)
+            if (isConnected == false)
             {
                 m_sess = new Session();
                 try
