@@ -119,7 +119,7 @@ namespace IntegrationsUtil
             ObnevioSession session = null;
             AssertThatIdParamterIsValid(repository, "lfRepositoryId");
             string serverName = repository + ".lfs.service.consul";
-            string acsUrl = $"{"http"}://{"acs.service.consul"}/{"ACS"}";
+            string acsUrl = "http://acs.service.consul/ACS";
             CloudTicket cloudTicket = GetCloudTicket(repository, acsaccountId, acsUrl, acssharedSecret, acsAppKey);
 
             if (cloudTicket == null)
