@@ -37,8 +37,7 @@ namespace IntegrationsUtil
                 // from the change handler, not from this getter.
                 if (m_configData == null)
                 {
-                    // lastTimeRead is never updated in the code shown, so it stays at
-                    // DateTime.MinValue.
+                    // lastTimeRead is never updated, so it stays at DateTime.MinValue.
                     if (!string.IsNullOrEmpty(m_configFileLocation) && File.GetLastWriteTime(m_configFileLocation) > lastTimeRead)
                     {
                         // Under the same lock as the change handler, so a stale read never
