@@ -40,10 +40,10 @@ namespace Obnevio.StorageCenter.Redis
 				this.context.Logger.Info($"Redis pub sub client {guid} received message {baseBroadcastMessage.Guid} with title {baseBroadcastMessage.Title}.\r\n");
 				// A title with no registered handler, or a null handler, is logged as a warning
 				// and the message is dropped.
-				if (MessageProcessors != null && MessageProcessors.TryGetValue(baseBroadcastMessage.Title, out Action<BaseBroadcastMessage> value) && value != null)
+				if (MessageProcessors != null && MessageProcessors.TryGetValue(baseBroadcastMessage.Title, out Action<BaseBroadcastMessage> processor) && processor != null)
 				{
 					this.context.Logger.Info($"Redis pub sub client {guid} found proper action item to process message {baseBroadcastMessage.Guid}.\r\n");
-					value(baseBroadcastMessage);
+					processor(baseBroadcastMessage);
 				}
 				else
 				{
@@ -61,12 +61,12 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				// The returned count is the number of subscribers the server reports as having
 				// received the message.
-				long value = subscriber.Publish(channel, JsonConvert.SerializeObject(message, jsonSettings));
-				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {value} received message.\r\n");
+				long receiverCount = subscriber.Publish(channel, JsonConvert.SerializeObject(message, jsonSettings));
+				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {receiverCount} received message.\r\n");
 			}
-			catch (Exception exceptionDuringTry)
+			catch (Exception ex)
 			{
-				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+				context.Logger.Error(ex, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
 				return false;
 			}
 			return true;
@@ -79,12 +79,12 @@ namespace Obnevio.StorageCenter.Redis
 		{
 			try
 			{
-				long num = await subscriber.PublishAsync(channel, JsonConvert.SerializeObject(message, jsonSettings));
-				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {num} received message.\r\n");
+				long receiverCount = await subscriber.PublishAsync(channel, JsonConvert.SerializeObject(message, jsonSettings));
+				context.Logger.Info($"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} with {receiverCount} received message.\r\n");
 			}
-			catch (Exception exceptionDuringTry)
+			catch (Exception ex)
 			{
-				context.Logger.Error(exceptionDuringTry, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
+				context.Logger.Error(ex, $"Redis pub sub client {guid} sent message {message.Guid} with title {message.Title} but failed.\r\n");
 				return false;
 			}
 			return true;
