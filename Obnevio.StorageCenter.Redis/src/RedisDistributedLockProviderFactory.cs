@@ -10,7 +10,7 @@ namespace Obnevio.StorageCenter.Redis
 	/// </summary>
 	public class RedisDistributedLockProviderFactory : IDistributedLockProviderFactory
 	{
-		private IConnectionMultiplexer IConnectionMultiplexer;
+		private IConnectionMultiplexer connectionMultiplexer;
 
 		private int database;
 
@@ -26,7 +26,7 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				throw new ArgumentNullException("IConnectionMultiplexer");
 			}
-			this.IConnectionMultiplexer = IConnectionMultiplexer;
+			connectionMultiplexer = IConnectionMultiplexer;
 			this.database = database;
 		}
 
@@ -36,7 +36,7 @@ namespace Obnevio.StorageCenter.Redis
 		/// </summary>
 		public IDistributedLockProvider Create(IStorageContext context)
 		{
-			return new RedisStorage(IConnectionMultiplexer, context, database, null);
+			return new RedisStorage(connectionMultiplexer, context, database, null);
 		}
 
 		/// <summary>
@@ -60,7 +60,7 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				throw new ArgumentNullException("connectionMultiplexer");
 			}
-			IConnectionMultiplexer = redisNewConnection.connectionMultiplexer;
+			connectionMultiplexer = redisNewConnection.connectionMultiplexer;
 			database = redisNewConnection.database;
 		}
 	}

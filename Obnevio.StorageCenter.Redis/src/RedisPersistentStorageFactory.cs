@@ -9,7 +9,7 @@ namespace Obnevio.StorageCenter.Redis
 	/// </summary>
 	public class RedisPersistentStorageFactory : IPersistentStorageFactory
 	{
-		private IConnectionMultiplexer IConnectionMultiplexer;
+		private IConnectionMultiplexer connectionMultiplexer;
 
 		private int database;
 
@@ -17,7 +17,7 @@ namespace Obnevio.StorageCenter.Redis
 
 		public RedisPersistentStorageFactory(IConnectionMultiplexer IConnectionMultiplexer, int database = -1)
 		{
-			this.IConnectionMultiplexer = IConnectionMultiplexer;
+			connectionMultiplexer = IConnectionMultiplexer;
 			this.database = database;
 		}
 
@@ -27,7 +27,7 @@ namespace Obnevio.StorageCenter.Redis
 		/// </summary>
 		public IPersistentStorage Create(IStorageContext context, IScopedCache localTempCache = null)
 		{
-			return new RedisStorage(IConnectionMultiplexer, context, database, localTempCache);
+			return new RedisStorage(connectionMultiplexer, context, database, localTempCache);
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				throw new ArgumentNullException("connectionMultiplexer");
 			}
-			IConnectionMultiplexer = redisNewConnection.connectionMultiplexer;
+			connectionMultiplexer = redisNewConnection.connectionMultiplexer;
 			database = redisNewConnection.database;
 		}
 	}

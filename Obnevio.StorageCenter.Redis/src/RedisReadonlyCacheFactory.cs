@@ -9,7 +9,7 @@ namespace Obnevio.StorageCenter.Redis
 	/// </summary>
 	public class RedisReadonlyCacheFactory : IReadonlyCacheFactory
 	{
-		private IConnectionMultiplexer IConnectionMultiplexer;
+		private IConnectionMultiplexer connectionMultiplexer;
 
 		private int database;
 
@@ -17,7 +17,7 @@ namespace Obnevio.StorageCenter.Redis
 
 		public RedisReadonlyCacheFactory(IConnectionMultiplexer IConnectionMultiplexer, int database = -1)
 		{
-			this.IConnectionMultiplexer = IConnectionMultiplexer;
+			connectionMultiplexer = IConnectionMultiplexer;
 			this.database = database;
 		}
 
@@ -26,7 +26,7 @@ namespace Obnevio.StorageCenter.Redis
 		/// </summary>
 		public IReadonlyCache Create(IStorageContext context, IScopedCache localTempCache = null)
 		{
-			return new RedisStorage(IConnectionMultiplexer, context, database, localTempCache);
+			return new RedisStorage(connectionMultiplexer, context, database, localTempCache);
 		}
 
 		/// <summary>
@@ -49,7 +49,7 @@ namespace Obnevio.StorageCenter.Redis
 			{
 				throw new ArgumentNullException("connectionMultiplexer");
 			}
-			IConnectionMultiplexer = redisNewConnection.connectionMultiplexer;
+			connectionMultiplexer = redisNewConnection.connectionMultiplexer;
 			database = redisNewConnection.database;
 		}
 	}
