@@ -16,7 +16,7 @@ namespace Obnevio.StorageCenter.Redis
 			return Policy.Handle<RedisException>().WaitAndRetry(maxAttempt, (int attempt) => TimeSpan.FromMilliseconds(Math.Pow(powBase, attempt)), delegate (Exception exp, TimeSpan waitTime, int count, Polly.Context ctx)
 			{
 				// Logs only when the Polly context carries an ILoggerContext under "logger".
-				if (ctx.TryGetValue("logger", out var value) && value is ILoggerContext loggerContext)
+				if (ctx.TryGetValue(StorageCenter.PollyLoggerKey, out var value) && value is ILoggerContext loggerContext)
 				{
 					loggerContext.Warn(exp, $"Redis lost connection, retrying for {count} time");
 				}

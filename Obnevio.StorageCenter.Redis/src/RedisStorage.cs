@@ -51,7 +51,7 @@ namespace Obnevio.StorageCenter.Redis
             var ctx = new Polly.Context();
             // The key "logger" is the name a policy uses to reach the storage logger from inside a
             // retry.
-            ctx.Add("logger", this.context.Logger);
+            ctx.Add(StorageCenter.PollyLoggerKey, this.context.Logger);
             return ctx;
         }
 

@@ -31,7 +31,7 @@ namespace Obnevio.StorageCenter.Redis
         private Polly.Context CreatePollyContext()
         {
             var pollyContext = new Polly.Context();
-            pollyContext.Add("logger", context.Logger);
+            pollyContext.Add(StorageCenter.PollyLoggerKey, context.Logger);
             return pollyContext;
         }
 

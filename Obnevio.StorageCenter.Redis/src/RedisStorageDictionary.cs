@@ -109,7 +109,7 @@ namespace Obnevio.StorageCenter.Redis
         private Context CreatePollyContext()
         {
             var pollyContext = new Context();
-            pollyContext.Add("logger", context.Logger);
+            pollyContext.Add(StorageCenter.PollyLoggerKey, context.Logger);
             return pollyContext;
         }
 

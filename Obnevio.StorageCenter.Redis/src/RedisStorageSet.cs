@@ -86,7 +86,7 @@ namespace Obnevio.StorageCenter.Redis
             Context pollyContext = new Context();
             // The retry policy reads the logger from this context by the key "logger", so the key
             // must match what the policy expects.
-            pollyContext.Add("logger", context.Logger);
+            pollyContext.Add(StorageCenter.PollyLoggerKey, context.Logger);
             return pollyContext;
         }
 
