@@ -302,9 +302,8 @@ namespace Obnevio.StorageCenter.Redis
                 // Fields added here have an empty value, while Add and the batch write use "_";
                 // only field names are read back.
                 context.RetryBackoffPolicy.Execute((ctx) => redisDB.HashSet(setName, toBeAdded.Select(x => new HashEntry(x, "")).ToArray()), CreatePollyContext());
-                long deleted;
                 RefreshSet();
-                deleted = context.RetryBackoffPolicy.Execute((ctx) => redisDB.HashDelete(setName, toBeDeleted.Select(x => new RedisValue(x)).ToArray()), CreatePollyContext());
+                long deleted = context.RetryBackoffPolicy.Execute((ctx) => redisDB.HashDelete(setName, toBeDeleted.Select(x => new RedisValue(x)).ToArray()), CreatePollyContext());
                 if (deleted == toBeDeleted.Count)
                 {
                     context.Logger.Info($"Redis set {safeKey} deleted {toBeDeleted.Count} items.\r\n");
