@@ -90,7 +90,7 @@ namespace Obnevio.StorageCenter.Redis
             return pollyContext;
         }
 
-        public new int Count
+        public int Count
         {
             get
             {
@@ -101,9 +101,9 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new bool IsReadOnly => false;
+        public bool IsReadOnly => false;
 
-        public new bool Add(string item)
+        public bool Add(string item)
         {
             try
             {
@@ -129,7 +129,7 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new void Clear()
+        public void Clear()
         {
             try
             {
@@ -145,7 +145,7 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new bool Contains(string item)
+        public bool Contains(string item)
         {
             // A lazy set answers from Redis, so items added elsewhere are seen and items only in
             // the local copy are not.
@@ -153,7 +153,7 @@ namespace Obnevio.StorageCenter.Redis
             return context.RetryBackoffPolicy.Execute((ctx) => redisDB.HashExists(setName, item), CreatePollyContext());
         }
 
-        public new void CopyTo(string[] array, int arrayIndex)
+        public void CopyTo(string[] array, int arrayIndex)
         {
             // Loading replaces the local copy with the remote contents, and after that reads never
             // go back to Redis, so later remote changes by others are not seen.
@@ -161,7 +161,7 @@ namespace Obnevio.StorageCenter.Redis
             underlyingSet.CopyTo(array, arrayIndex);
         }
 
-        public new void ExceptWith(IEnumerable<string> other)
+        public void ExceptWith(IEnumerable<string> other)
         {
             try
             {
@@ -189,13 +189,13 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new IEnumerator<string> GetEnumerator()
+        public IEnumerator<string> GetEnumerator()
         {
             PullAllValues();
             return underlyingSet.GetEnumerator();
         }
 
-        public new void IntersectWith(IEnumerable<string> other)
+        public void IntersectWith(IEnumerable<string> other)
         {
             try
             {
@@ -221,37 +221,37 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new bool IsProperSubsetOf(IEnumerable<string> other)
+        public bool IsProperSubsetOf(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.IsProperSubsetOf(other);
         }
 
-        public new bool IsProperSupersetOf(IEnumerable<string> other)
+        public bool IsProperSupersetOf(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.IsProperSupersetOf(other);
         }
 
-        public new bool IsSubsetOf(IEnumerable<string> other)
+        public bool IsSubsetOf(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.IsSubsetOf(other);
         }
 
-        public new bool IsSupersetOf(IEnumerable<string> other)
+        public bool IsSupersetOf(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.IsSupersetOf(other);
         }
 
-        public new bool Overlaps(IEnumerable<string> other)
+        public bool Overlaps(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.Overlaps(other);
         }
 
-        public new bool Remove(string item)
+        public bool Remove(string item)
         {
             try
             {
@@ -271,13 +271,13 @@ namespace Obnevio.StorageCenter.Redis
 
         }
 
-        public new bool SetEquals(IEnumerable<string> other)
+        public bool SetEquals(IEnumerable<string> other)
         {
             PullAllValues();
             return underlyingSet.SetEquals(other);
         }
 
-        public new void SymmetricExceptWith(IEnumerable<string> other)
+        public void SymmetricExceptWith(IEnumerable<string> other)
         {
             try
             {
@@ -320,7 +320,7 @@ namespace Obnevio.StorageCenter.Redis
             }
         }
 
-        public new void UnionWith(IEnumerable<string> other)
+        public void UnionWith(IEnumerable<string> other)
         {
             try
             {
